@@ -1,5 +1,5 @@
 using TorvoVik.Core.Models;
-using GeoAPI.Geometries;
+using NetTopologySuite.Geometries;
 using ProjNet.CoordinateSystems;
 using ProjNet.CoordinateSystems.Transformations;
 

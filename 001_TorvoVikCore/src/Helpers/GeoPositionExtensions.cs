@@ -1,7 +1,7 @@
 namespace TorvoVik.Core.Helpers
 {
     using TorvoVik.Core.Models;
-    using GeoAPI.Geometries;
+    using NetTopologySuite.Geometries;
 
     public static class GeoPositionExtensions
     {

@@ -21,7 +21,7 @@ namespace TorvoVik.Core.Server
         {
             // Keys are interface method names. The string lookups below must match them exactly,
             // or they throw KeyNotFoundException.
-            methodImpls = requestBuilder.InterfaceHttpMethods
+            methodImpls = typeof(IEllebexServerApi).GetMethods().Select(m => m.Name)
                 .ToDictionary(k => k, v => (Func<HttpClient, object[], object>)requestBuilder.BuildRestResultFuncForMethod(v));
             Client = client;
         }

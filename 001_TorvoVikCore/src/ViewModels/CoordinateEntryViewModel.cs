@@ -61,12 +61,12 @@ namespace TorvoVik.Core.ViewModels
             _longitudeError = this.WhenAnyValue(x => x.IsLongitudeValid, valid => !valid)
                                 .Skip(1)
                                 .Select(err => err ? "Longitude must be between -180 and 180" : null)
-                                .ToProperty(this, x => x.LongitudeError, null);
+                                .ToProperty(this, x => x.LongitudeError, (string)null);
 
             _latitudeError = this.WhenAnyValue(x => x.IsLatitudeValid, valid => !valid)
                                 .Skip(1)
                                 .Select(err => err ? "Latitude must be between -90 and 90" : null)
-                                .ToProperty(this, x => x.LatitudeError, null);
+                                .ToProperty(this, x => x.LatitudeError, (string)null);
 
             // Runs only while UTM is shown. An empty easting or northing is treated as 0.
             this.WhenAnyValue(x => x.ShowUtm, x => x.IsNorthernHemisphere, x => x.UtmZone, x => x.Northing, x => x.Easting, (showUtm, hemisphere, zone, northing, easting) => {

@@ -72,9 +72,9 @@ namespace TorvoVik.Core.ViewModels
             // The error text is null while the text is valid; TextError reads null until the first
             // value arrives.
             _textError = this.WhenAnyValue(x => x.IsTextValid,
-                                                valid => valid)
+                                                (bool valid) => valid)
                                       .Select(err => err ? null : "Field must not be blank.")
-                                      .ToProperty(this, x => x.TextError, null);
+                                      .ToProperty(this, x => x.TextError, (string)null);
 
             var isValid = this.WhenAnyValue(
                 x => x.IsTextValid,

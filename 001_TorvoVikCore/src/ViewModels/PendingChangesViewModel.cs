@@ -40,7 +40,7 @@ namespace TorvoVik.Core.ViewModels
         SensorUpdate = update;
         Id = update.SensorId;
         // Any operation other than AddOrUpdate is labelled "Delete".
-        Operation = update.PendingOperation == PendingOperation.AddOrUpdate ? "Add/Update" : "Delete";
+        Operation = update.PendingOperation == PendingSensorUpdate.Operation.AddOrUpdate ? "Add/Update" : "Delete";
       }
 
       public PendingSensorUpdate SensorUpdate { get; }

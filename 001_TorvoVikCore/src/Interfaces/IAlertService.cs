@@ -1,0 +1,10 @@
+using System;
+using TorvoVik.Core.Models;
+
+namespace TorvoVik.Core.Interfaces
+{
+    public interface IAlertService
+    {
+        IObservable<SensorAlert> GetAlerts();
+    }
+}

@@ -1,0 +1,7 @@
+namespace TorvoVik.Core.Interfaces
+{
+    public interface IWebSocketConnectionFactoryService
+    {
+        IWebSocketConnection CreateFor(string url);
+    }
+}

@@ -1,0 +1,11 @@
+namespace TorvoVik.Core.Models
+{
+    public enum Detection
+    {
+        NotTriggered,
+        Footsteps,
+        Vehicle,
+        Activity,
+        Tamper,
+    }
+}

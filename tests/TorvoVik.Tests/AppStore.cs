@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using Akavache;
+using MvvmCross.Platform;
+using MvvmCross.Platform.IoC;
+using MvvmCross.Platform.Logging;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TorvoVik.Tests
+{
+    /// <summary>
+    /// Each test keeps the app's stored data in a temporary folder of its own, and starts with an
+    /// empty IoC container that holds the MvvmCross replacement's log provider.
+    /// </summary>
+    public abstract class AppStore : IDisposable
+    {
+        protected readonly string DataFolder = Path.Combine(Path.GetTempPath(), "torvovik-test-" + Guid.NewGuid().ToString("N"));
+
+        protected AppStore()
+        {
+            BlobCache.Shutdown();
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataFolder);
+            MvxSimpleIoCContainer.Initialize();
+            Mvx.RegisterSingleton<IMvxLogProvider>(new MvxSerilogLogProvider());
+        }
+
+        /// <summary>
+        /// Closes the stores so that what comes next reads them again from disk, as after a restart.
+        /// </summary>
+        protected static void Restart() => BlobCache.Shutdown();
+
+        public virtual void Dispose()
+        {
+            BlobCache.Shutdown();
+            try { Directory.Delete(DataFolder, true); } catch (IOException) { }
+        }
+    }
+}

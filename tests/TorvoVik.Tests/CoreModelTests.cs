@@ -1,0 +1,94 @@
+using System.Linq;
+using System.Reactive.Linq;
+using System.Threading.Tasks;
+using Akavache;
+using MvvmCross.Platform;
+using TorvoVik.Core;
+using TorvoVik.Core.Helpers;
+using TorvoVik.Core.Interfaces;
+using TorvoVik.Core.Models;
+using TorvoVik.Core.Services;
+using TorvoVik.Core.ViewModels;
+using Xunit;
+
+namespace TorvoVik.Tests
+{
+    public class CoreModelTests : AppStore
+    {
+        [Theory]
+        [InlineData(59.9139, 10.7522)]
+        [InlineData(-33.8688, 151.2093)]
+        public void PositionSurvivesUtmAndMgrsWithinAMetre(double latitude, double longitude)
+        {
+            var start = new GeoPosition(latitude, longitude);
+
+            var viaUtm = GeoConversions.UtmToLatLon(GeoConversions.LatLonToUtm(start));
+            var mgrsText = GeoConversions.LatLonToMgrs(start).ToString();
+            var viaMgrs = GeoConversions.MgrsToLatLon(MgrsPosition.FromString(mgrsText));
+
+            Assert.True(start.DistanceBetweenInMeters(viaUtm) < 1);
+            Assert.True(start.DistanceBetweenInMeters(viaMgrs) < 1.5, mgrsText);
+        }
+
+        [Fact]
+        public void MgrsUsesTheGridSquareLettersOfItsZone()
+        {
+            // Washington, D.C. lies in grid zone 18S, 100 km square UJ.
+            Assert.StartsWith("18S UJ ", GeoConversions.LatLonToMgrs(38.8895, -77.0353).ToString());
+            Assert.Null(MgrsPosition.FromString("18S IJ 12345 67890"));
+            Assert.Null(MgrsPosition.FromString("18S UJ 123 4567"));
+        }
+
+        [Fact]
+        public void UnreadableMgrsLeavesTheCoordinateEntryInvalid()
+        {
+            var settings = new UserSettingsService();
+            Mvx.RegisterSingleton<IUserSettingsService>(settings);
+            var flyTo = new FlyToViewModel(new MvvmCross.Core.ViewModels.MvxCommand<GeoPosition>(_ => { }));
+            settings.SetCoordinateSystem(CoordinateSystem.Mgrs);
+
+            flyTo.Mgrs = "33U UP 12345 67890";
+            Assert.True(flyTo.IsValid);
+
+            flyTo.Mgrs = "not a grid reference";
+            Assert.Equal("Error converting to MGRS", flyTo.MgrsError);
+            Assert.False(flyTo.IsValid);
+            Assert.Contains("Latitude must be between -90 and 90", flyTo.GetErrors(null).Cast<string>());
+        }
+
+        [Fact]
+        public async Task SettingIsReplayedAndReadBackAfterARestart()
+        {
+            new UserSettingsService().SetTellaroServerAddress("http://127.0.0.1:1");
+            var settings = new UserSettingsService();
+            settings.SetCoordinateSystem(CoordinateSystem.Utm);
+
+            Assert.Equal(CoordinateSystem.Wgs84Utm, await settings.CoordinateSystem.FirstAsync());
+            Restart();
+            var again = new UserSettingsService();
+            Assert.Equal(CoordinateSystem.Wgs84Utm, await again.CoordinateSystem.FirstAsync());
+            Assert.Equal("http://127.0.0.1:1", await again.TellaroServerAddress.FirstAsync());
+        }
+
+        [Fact]
+        public async Task PendingQueueKeepsOneEntryPerSensor()
+        {
+            var settings = new UserSettingsService();
+            var queue = new PendingSensorChangesToRemoteHelper(BlobCache.LocalMachine, settings);
+            var one = new Sensor("S1", 1, 2);
+            await queue.EnqueueSensor(one);
+            await queue.EnqueueSensor(one);
+            await queue.EnqueueSensor(new Sensor("S2", 3, 4));
+            await queue.DeleteSensor(one);
+
+            var entries = queue.PendingUpdates.Items.OrderBy(u => u.SensorId).ToList();
+            Assert.Equal(new[] { "S1", "S2" }, entries.Select(u => u.SensorId));
+            Assert.Equal(PendingSensorUpdate.Operation.Delete, entries[0].PendingOperation);
+
+            await queue.RemovePendingOperation(entries[1]);
+            Restart();
+            var reloaded = new PendingSensorChangesToRemoteHelper(BlobCache.LocalMachine, new UserSettingsService());
+            Assert.DoesNotContain(reloaded.PendingUpdates.Items, u => u.SensorId == "S2");
+        }
+    }
+}
