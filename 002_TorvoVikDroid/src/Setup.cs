@@ -201,6 +201,10 @@ namespace TorvoVik.Droid
                 _log.Log(ToLevel(logLevel), () => message);
             }
 
+            public void Write(Exception exception, string message, Splat.LogLevel logLevel) => Write(message + " " + exception, logLevel);
+            public void Write(string message, Type type, Splat.LogLevel logLevel) => Write(message, logLevel);
+            public void Write(Exception exception, string message, Type type, Splat.LogLevel logLevel) => Write(exception, message, logLevel);
+
             private static MvxLogLevel ToLevel(Splat.LogLevel level)
             {
                 switch (level)

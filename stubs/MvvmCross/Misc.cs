@@ -5,13 +5,18 @@ using System.ComponentModel;
 using System.Globalization;
 using Newtonsoft.Json;
 
-namespace MvvmCross.Core.Platform
+namespace MvvmCross.Platform.Platform
 {
     public interface IMvxTextSerializer
     {
         T DeserializeObject<T>(string inputText);
         string SerializeObject(object toSerialise);
     }
+}
+
+namespace MvvmCross.Core.Platform
+{
+    using MvvmCross.Platform.Platform;
 
     public interface IMvxNavigationSerializer
     {

@@ -23,13 +23,13 @@ using Android.Locations;
 namespace TorvoVik.Droid.Views
 {
     /// <summary>
-    /// Placed inside the EmplaceViewModel view's view_emplace container and added to the back
+    /// Placed inside the EmplaceViewModel view's add_sensor_frag container and added to the back
     /// stack, so Back returns to that screen.
     /// </summary>
     [Register("com.example.torvovik.views.AddSensorViewFragment")]
     [MvxFragmentPresentation(
         typeof(EmplaceViewModel),
-        Resource.Id.view_emplace,
+        Resource.Id.add_sensor_frag,
         addToBackStack: true)]
     public class AddSensorViewFragment : MvxFragment<AddSensorViewModel>
     {

@@ -41,7 +41,7 @@ using System.Windows.Input;
 
 namespace TorvoVik.Droid.Views
 {
-    [MvxFragmentPresentation(typeof(MainViewModel), Resource.Id.fl_main_container, false)]
+    [MvxFragmentPresentation(typeof(MainViewModel), Resource.Id.content_frame, false)]
     [Register("com.ara.torvovik.views.MapViewFragment")]
     public class MapViewFragment : MvxFragment<MapViewModel>
     {

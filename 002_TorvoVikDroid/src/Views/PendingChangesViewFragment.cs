@@ -15,7 +15,7 @@ namespace TorvoVik.Droid.Views
     /// Shown inside the frame of the EmplaceViewModel host; it hides the floating message button
     /// and the main menu group while attached.
     /// </summary>
-    [MvxFragmentPresentation(typeof(EmplaceViewModel), Resource.Id.frame, true)]
+    [MvxFragmentPresentation(typeof(EmplaceViewModel), Resource.Id.add_sensor_frag, true)]
     [Android.Runtime.Register("com.example.torvovik.views.PendingChangesViewFragment")]
     public class PendingChangesViewFragment : MvxFragment<PendingChangesViewModel>
     {

@@ -17,7 +17,7 @@ using MvvmCross.Platform.WeakSubscription;
 
 namespace TorvoVik.Droid.Views
 {
-    [MvxFragmentPresentation(typeof(MainViewModel), Resource.Id.frame, true)]
+    [MvxFragmentPresentation(typeof(MainViewModel), Resource.Id.content_frame, true)]
     [Android.Runtime.Register("com.example.torvovik.views.SettingsViewFragment")]
     public class SettingsViewFragment : MvxPreferenceFragmentCompat<SettingsViewModel>
 	{
