@@ -24,6 +24,7 @@ namespace TorvoVik.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataFolder);
             MvxSimpleIoCContainer.Initialize();
             Mvx.RegisterSingleton<IMvxLogProvider>(new MvxSerilogLogProvider());
+            ReactiveUI.RxApp.MainThreadScheduler = System.Reactive.Concurrency.CurrentThreadScheduler.Instance;
         }
 
         /// <summary>

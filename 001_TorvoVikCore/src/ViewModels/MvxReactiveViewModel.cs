@@ -11,6 +11,15 @@ namespace TorvoVik.Core.ViewModels
     /// </summary>
     public abstract class MvxReactiveViewModel : MvxViewModel, IReactiveObject
     {
+        /// <summary>
+        /// ReactiveUI hands its notifications to the events only once they are subscribed to it.
+        /// </summary>
+        protected MvxReactiveViewModel()
+        {
+            this.SubscribePropertyChangingEvents();
+            this.SubscribePropertyChangedEvents();
+        }
+
         public event PropertyChangingEventHandler PropertyChanging;
 
         public override void RaisePropertyChanged(PropertyChangedEventArgs changedArgs)
