@@ -1,9 +1,12 @@
 // Working replacement for Akavache, written from this app's callers; NuGet here serves no
 // Akavache. Objects are stored as JSON in SQLite: LocalMachine and UserAccount in files under the
-// app's data folder, kept across restarts; InMemory in a database that lives with the process.
+// app's data folder, kept across restarts once flushed; InMemory in a database that lives with the
+// process.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reactive.Linq;
 using System.Reactive;
 using Akavache.Sqlite3;
 
@@ -61,10 +64,12 @@ namespace Akavache
         }
 
         /// <summary>
-        /// Closes the caches; the next use opens them again from disk.
+        /// Flushes and closes the caches; the next use opens them again from disk.
         /// </summary>
         public static void Shutdown()
         {
+            foreach (var cache in new[] { _localMachine, _userAccount, _inMemory }.Where(c => c != null))
+                cache.Flush().Wait();
             _localMachine?.Dispose();
             _userAccount?.Dispose();
             _inMemory?.Dispose();

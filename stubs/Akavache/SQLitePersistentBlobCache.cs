@@ -1,5 +1,7 @@
 // Working replacement for Akavache's SQLite blob cache (see BlobCache.cs). Each operation runs at
-// once when it is called and returns an observable of its result.
+// once when it is called and returns an observable of its result. Writes are queued in one open
+// transaction, which every read of this cache sees; Flush commits them to disk, and a cache that
+// is closed without Flush, as when its process is killed, loses them.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,6 +17,7 @@ namespace Akavache.Sqlite3
     {
         readonly SqliteConnection _connection;
         readonly object _lock = new object();
+        bool _pending;
 
         public SQLitePersistentBlobCache(string databaseFile)
         {
@@ -22,7 +25,7 @@ namespace Akavache.Sqlite3
                 Directory.CreateDirectory(Path.GetDirectoryName(databaseFile));
             _connection = new SqliteConnection("Data Source=" + databaseFile);
             _connection.Open();
-            Execute("CREATE TABLE IF NOT EXISTS CacheElement (Key TEXT PRIMARY KEY, TypeName TEXT NOT NULL, Value TEXT NOT NULL)");
+            Run("CREATE TABLE IF NOT EXISTS CacheElement (Key TEXT PRIMARY KEY, TypeName TEXT NOT NULL, Value TEXT NOT NULL)");
         }
 
         static JsonSerializerSettings Settings => new JsonSerializerSettings
@@ -39,11 +42,9 @@ namespace Akavache.Sqlite3
         {
             lock (_lock)
             {
-                Execute("BEGIN");
                 foreach (var pair in keyValuePairs)
                     Execute("INSERT OR REPLACE INTO CacheElement (Key, TypeName, Value) VALUES ($key, $type, $value)",
                         ("$key", pair.Key), ("$type", typeof(T).FullName), ("$value", JsonConvert.SerializeObject(pair.Value, Settings)));
-                Execute("COMMIT");
             }
             return Unit.Default;
         });
@@ -96,9 +97,18 @@ namespace Akavache.Sqlite3
         });
 
         /// <summary>
-        /// Every write is already on disk when it returns.
+        /// Commits the queued writes to disk.
         /// </summary>
-        public IObservable<Unit> Flush() => Observable.Return(Unit.Default);
+        public IObservable<Unit> Flush() => Run(() =>
+        {
+            lock (_lock)
+            {
+                if (_pending)
+                    Run("COMMIT");
+                _pending = false;
+            }
+            return Unit.Default;
+        });
 
         public void Dispose()
         {
@@ -121,7 +131,12 @@ namespace Akavache.Sqlite3
         void Execute(string sql, params (string Name, object Value)[] parameters)
         {
             lock (_lock)
-                Command(sql, parameters).ExecuteNonQuery();
+            {
+                if (!_pending)
+                    Run("BEGIN");
+                _pending = true;
+                Run(sql, parameters);
+            }
         }
 
         List<string> Query(string sql, params (string Name, object Value)[] parameters)
@@ -129,11 +144,18 @@ namespace Akavache.Sqlite3
             var values = new List<string>();
             lock (_lock)
             {
-                using var reader = Command(sql, parameters).ExecuteReader();
+                using var command = Command(sql, parameters);
+                using var reader = command.ExecuteReader();
                 while (reader.Read())
                     values.Add(reader.GetString(0));
             }
             return values;
+        }
+
+        void Run(string sql, params (string Name, object Value)[] parameters)
+        {
+            using var command = Command(sql, parameters);
+            command.ExecuteNonQuery();
         }
 
         SqliteCommand Command(string sql, (string Name, object Value)[] parameters)

@@ -12,6 +12,9 @@ using Android.Widget;
 using StandIn;
 using TorvoVik.Core.Services;
 using TorvoVik.Droid;
+using TorvoVik.Droid.Views;
+using Android.Gms.Maps;
+using Android.Support.Design.Widget;
 using Xunit;
 
 namespace TorvoVik.Tests
@@ -57,6 +60,16 @@ namespace TorvoVik.Tests
             Assert.StartsWith("listening", _server.StandardOutput.ReadLine());
         }
 
+        /// <summary>
+        /// The running server is left running and handed over; the next StartServer starts another.
+        /// </summary>
+        protected Process DetachServer()
+        {
+            var server = _server;
+            _server = null;
+            return server;
+        }
+
         protected void StopServer()
         {
             _server?.Kill();
@@ -67,29 +80,77 @@ namespace TorvoVik.Tests
         /// <summary>
         /// The app starts as Android starts it, with the server's address in its setting.
         /// </summary>
-        protected void StartApp()
+        protected void StartApp(string token = null)
         {
             if (ServerUrl == null)
                 StartServer();
             Device = new Device(typeof(TellaroApplication).Assembly, DataFolder);
             BlobCache.ApplicationName = "TorvoVik";
-            new UserSettingsService().SetTellaroServerAddress(ServerUrl);
+            var settings = new UserSettingsService();
+            settings.SetTellaroServerAddress(ServerUrl);
+            if (token != null)
+                settings.SetAuthorizationToken(token);
             BlobCache.Shutdown();
             Device.Start();
         }
 
         /// <summary>
-        /// The process ends and the app starts again from what it stored.
+        /// The app goes to the background and its process is killed: what it did not flush is
+        /// lost. Then it starts again.
         /// </summary>
         protected void RestartApp()
         {
             Device.Dispose();
-            BlobCache.Shutdown();
+            foreach (var cache in new[] { BlobCache.LocalMachine, BlobCache.UserAccount, BlobCache.InMemory })
+                cache.Dispose();
+            BlobCache.LocalMachine = BlobCache.UserAccount = BlobCache.InMemory = null;
             Device = new Device(typeof(TellaroApplication).Assembly, DataFolder);
             Device.Start();
         }
 
+        protected MainView Main => Assert.IsType<MainView>(Device.TopActivity);
+
+        /// <summary>
+        /// The map page, once it shows with its map.
+        /// </summary>
+        protected MapViewFragment MapPage()
+        {
+            Until(() => Main.SupportFragmentManager.FindFragmentById(Resource.Id.content_frame) is MapViewFragment page
+                        && (page.ChildFragmentManager.FindFragmentById(Resource.Id.mapFragment) as SupportMapFragment)?.Map != null, "the map page");
+            return OnMain(() => (MapViewFragment)Main.SupportFragmentManager.FindFragmentById(Resource.Id.content_frame));
+        }
+
+        protected GoogleMap Map => OnMain(() => ((SupportMapFragment)MapPage().ChildFragmentManager.FindFragmentById(Resource.Id.mapFragment)).Map);
+
+        /// <summary>
+        /// The user opens the drawer and picks the item.
+        /// </summary>
+        protected void Navigate(int navItem) => OnMain(() =>
+        {
+            Main.DrawerLayout.OpenDrawer((int)Android.Views.GravityFlags.Start);
+            Main.FindViewById<NavigationView>(Resource.Id.nav_view).SelectItem(navItem);
+        });
+
+        /// <summary>
+        /// The user taps a row of a list, found by the text in one of its views.
+        /// </summary>
+        protected void TapRow(ViewGroup list, int textId, string text) =>
+            OnMain(() => list.Children.Single(row => ((TextView)row.FindViewById(textId)).Text == text).PerformClick());
+
+        protected static T Json<T>(string json) => Newtonsoft.Json.JsonConvert.DeserializeObject<T>(json);
+
+        protected System.Net.HttpStatusCode Status(string path) => _http.GetAsync(ServerUrl + path).Result.StatusCode;
+
+        protected void Delete(string path) => _http.DeleteAsync(ServerUrl + path).Result.EnsureSuccessStatusCode();
+
         protected string Field(string path) => _http.GetStringAsync(ServerUrl + path).Result;
+
+        protected void Post(string path, string json, string token = null)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, ServerUrl + path) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+            request.Headers.TryAddWithoutValidation("Authorization", token ?? "");
+            _http.Send(request).EnsureSuccessStatusCode();
+        }
 
         protected void Field(string path, string json) =>
             _http.PostAsync(ServerUrl + path, new StringContent(json, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
