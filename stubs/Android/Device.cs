@@ -38,6 +38,7 @@ namespace StandIn
         }
 
         public string DataFolder { get; }
+        public bool Ended { get; private set; }
         public Looper MainLooper { get; private set; }
         public AppResources AppResources { get; private set; }
         public Manifest Manifest { get; private set; }
@@ -131,8 +132,9 @@ namespace StandIn
         /// </summary>
         public void Dispose()
         {
-            if (MainLooper == null)
+            if (MainLooper == null || Ended)
                 return;
+            Ended = true;
             Home();
             MainLooper.Run(() =>
             {
@@ -142,9 +144,6 @@ namespace StandIn
             });
             ProcessEnded?.Invoke();
             MainLooper.Dispose();
-            MainLooper = null;
-            if (Current == this)
-                Current = null;
         }
 
         /// <summary>

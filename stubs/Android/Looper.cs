@@ -9,6 +9,7 @@ namespace StandIn
     {
         readonly BlockingCollection<Action> _queue = new BlockingCollection<Action>();
         readonly Thread _thread;
+        volatile bool _stopped;
 
         public Looper()
         {
@@ -27,10 +28,19 @@ namespace StandIn
 
         public override void Send(SendOrPostCallback d, object state) => Run(() => d(state));
 
+        /// <summary>
+        /// Once the looper has stopped, with its process, what is posted is dropped.
+        /// </summary>
         public void Post(Action action)
         {
-            if (!_queue.IsAddingCompleted)
-                _queue.Add(action);
+            try
+            {
+                if (!_stopped)
+                    _queue.Add(action);
+            }
+            catch (InvalidOperationException)
+            {
+            }
         }
 
         /// <summary>
@@ -40,6 +50,8 @@ namespace StandIn
         {
             if (IsMainThread)
                 return function();
+            if (_stopped)
+                throw new ObjectDisposedException("main", "The app's process has ended.");
             T result = default;
             System.Exception error = null;
             using var done = new ManualResetEventSlim();
@@ -63,11 +75,17 @@ namespace StandIn
             SetSynchronizationContext(this);
             foreach (var action in _queue.GetConsumingEnumerable())
             {
+                if (_stopped)
+                    continue;
                 try { action(); }
                 catch (System.Exception e) { Crashed?.Invoke(e); }
             }
         }
 
-        public void Dispose() => _queue.CompleteAdding();
+        public void Dispose()
+        {
+            _stopped = true;
+            _queue.CompleteAdding();
+        }
     }
 }

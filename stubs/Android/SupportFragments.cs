@@ -153,6 +153,10 @@ namespace Android.Support.V4.App
 
         public virtual bool OnOptionsItemSelected(IMenuItem item) => false;
 
+        internal virtual void BeforeCreateView()
+        {
+        }
+
         /// <summary>
         /// Brings the fragment, and its children after it, to the state, one lifecycle step at a
         /// time in Android's order.
@@ -168,6 +172,7 @@ namespace Android.Support.V4.App
                         OnCreate(SavedState);
                         break;
                     case Created:
+                        BeforeCreateView();
                         View = OnCreateView(Activity.LayoutInflater, container, SavedState);
                         if (View != null)
                         {
@@ -468,14 +473,19 @@ namespace Android.Support.V4.App
 
         public void Dismiss() => Dialog?.Dismiss();
 
+        /// <summary>
+        /// The dialog is made before the view, which becomes its content; it shows once the
+        /// fragment starts, and dismissing it removes the fragment.
+        /// </summary>
+        internal override void BeforeCreateView()
+        {
+            Dialog = OnCreateDialog(SavedState);
+            SetupDialog(Dialog, 0);
+            Dialog.Dismissed += () => Manager.BeginTransaction().Remove(this).Commit();
+        }
+
         internal override void MoveTo(int target, ViewGroup container)
         {
-            if (State == Created && target > Created)
-            {
-                Dialog = OnCreateDialog(SavedState);
-                SetupDialog(Dialog, 0);
-                Dialog.Dismissed += () => Manager.BeginTransaction().Remove(this).Commit();
-            }
             base.MoveTo(target, null);
             if (View != null && Dialog.ContentView == null)
                 Dialog.SetContentView(View);

@@ -50,6 +50,7 @@ namespace MvvmCross.Binding.Bindings.Target.Construction
         {
             RegisterTwoWay(typeof(Android.Widget.EditText), "Text", "TextChanged");
             RegisterTwoWay(typeof(Android.Widget.CompoundButton), "Checked", "CheckedChange");
+            RegisterTwoWay(typeof(global::MvvmCross.Droid.Support.V7.AppCompat.Widget.MvxAppCompatSpinner), "SelectedItem", "ItemSelected");
         }
 
         internal (string Event, Func<EventArgs, object> NewValue)? TwoWay(Type targetType, string name) =>
@@ -281,7 +282,9 @@ namespace MvvmCross.Binding.BindingContext
             property.SetValue(owner, value);
         }
 
-        static void OnMainThread(Action action) => StandIn.Device.Current.MainLooper.Post(action);
+        readonly StandIn.Looper _looper = StandIn.Device.Current.MainLooper;
+
+        void OnMainThread(Action action) => _looper.Post(action);
 
         public void Dispose()
         {

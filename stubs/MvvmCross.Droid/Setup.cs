@@ -49,9 +49,11 @@ namespace MvvmCross.Droid.Platform
 
     public class MvxAndroidMainThreadDispatcher : MvxSingleton<IMvxMainThreadDispatcher>, IMvxMainThreadDispatcher
     {
+        readonly StandIn.Looper _looper = StandIn.Device.Current.MainLooper;
+
         public bool RequestMainThreadAction(Action action, bool maskExceptions = true)
         {
-            var looper = StandIn.Device.Current.MainLooper;
+            var looper = _looper;
             if (looper.IsMainThread)
                 action();
             else

@@ -115,7 +115,8 @@ namespace TorvoVik.Tests
         /// </summary>
         protected MapViewFragment MapPage()
         {
-            Until(() => Main.SupportFragmentManager.FindFragmentById(Resource.Id.content_frame) is MapViewFragment page
+            if (!Device.MainLooper.IsMainThread)
+                Until(() => Main.SupportFragmentManager.FindFragmentById(Resource.Id.content_frame) is MapViewFragment page
                         && (page.ChildFragmentManager.FindFragmentById(Resource.Id.mapFragment) as SupportMapFragment)?.Map != null, "the map page");
             return OnMain(() => (MapViewFragment)Main.SupportFragmentManager.FindFragmentById(Resource.Id.content_frame));
         }

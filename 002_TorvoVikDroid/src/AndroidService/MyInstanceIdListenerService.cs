@@ -34,10 +34,10 @@ namespace TorvoVik.Droid.AndroidService
     public static async Task SendTokenToServerIfNeeded()
     {
       var connection = Mvx.Resolve<IServerConnectionService>();
-      var token = FirebaseInstanceId.Instance.Token;
       var sentKey = "GcmTokenSentTo_" + connection.Url;
       try
       {
+        var token = FirebaseInstanceId.Instance.Token;
         var sent = await BlobCache.UserAccount.GetOrCreateObject(sentKey, () => string.Empty);
         if (string.IsNullOrEmpty(token) || sent == token)
           return;
