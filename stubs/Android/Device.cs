@@ -90,7 +90,10 @@ namespace StandIn
                 Crashes.Add(e);
                 Report("crash: " + e);
             };
-            RxApp.MainThreadScheduler = new System.Reactive.Concurrency.SynchronizationContextScheduler(MainLooper, false);
+            // The app runs as on a device, not as in a unit test runner, and its main-thread
+            // scheduler posts to the main loop as Android's handler does.
+            Splat.ModeDetector.OverrideModeDetector(new OnDevice());
+            RxApp.MainThreadScheduler = new System.Reactive.Concurrency.SynchronizationContextScheduler(MainLooper, true);
             AppResources = new AppResources(_appAssembly);
             Manifest = new Manifest(_appAssembly);
             var applicationType = _appAssembly.GetTypes().Single(t => t.GetCustomAttribute<ApplicationAttribute>() != null);
@@ -375,6 +378,11 @@ namespace StandIn
             PushToken = Guid.NewGuid().ToString("N");
             File.WriteAllText(Path.Combine(DataFolder, "instance-id"), PushToken);
             ((Firebase.Iid.FirebaseInstanceIdService)CreateService<Firebase.Iid.FirebaseInstanceIdService>()).OnTokenRefresh();
+        }
+
+        class OnDevice : Splat.IModeDetector
+        {
+            public bool? InUnitTestRunner() => false;
         }
 
         object CreateService<TBase>() =>

@@ -484,14 +484,20 @@ namespace Android.Support.V4.App
             Dialog.Dismissed += () => Manager.BeginTransaction().Remove(this).Commit();
         }
 
-        internal override void MoveTo(int target, ViewGroup container)
+        public override void OnActivityCreated(Bundle savedInstanceState)
         {
-            base.MoveTo(target, null);
+            base.OnActivityCreated(savedInstanceState);
             if (View != null && Dialog.ContentView == null)
                 Dialog.SetContentView(View);
-            if (State >= Started)
-                Dialog.Show();
         }
+
+        public override void OnStart()
+        {
+            base.OnStart();
+            Dialog.Show();
+        }
+
+        internal override void MoveTo(int target, ViewGroup container) => base.MoveTo(target, null);
     }
 
     public class NotificationCompat

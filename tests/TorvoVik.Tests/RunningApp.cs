@@ -156,7 +156,8 @@ namespace TorvoVik.Tests
         protected void Field(string path, string json) =>
             _http.PostAsync(ServerUrl + path, new StringContent(json, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
 
-        protected void Until(Func<bool> condition, string what) => Assert.True(Device.WaitUntil(condition), "Timed out waiting for " + what);
+        protected void Until(Func<bool> condition, string what) =>
+            Assert.True(Device.WaitUntil(condition), "Timed out waiting for " + what + string.Concat(Device.Crashes.Select(c => "\n" + c)));
 
         protected T Find<T>(int id) where T : View => (T)Device.MainLooper.Run(() => Device.TopActivity.FindViewById(id));
 
