@@ -144,7 +144,12 @@ namespace TorvoVik.Tests
 
         protected void Delete(string path) => _http.DeleteAsync(ServerUrl + path).Result.EnsureSuccessStatusCode();
 
-        protected string Field(string path) => _http.GetStringAsync(ServerUrl + path).Result;
+        protected string Get(string path, string token = null)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, ServerUrl + path);
+            request.Headers.TryAddWithoutValidation("Authorization", token ?? "");
+            return _http.Send(request).EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result;
+        }
 
         protected void Post(string path, string json, string token = null)
         {

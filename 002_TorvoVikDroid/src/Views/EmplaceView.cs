@@ -153,6 +153,9 @@ namespace TorvoVik.Droid.Views
                 if (NfcAdapter.ActionNdefDiscovered.Equals(Intent.Action))
                 {
                     ReadNfcTagFromIntent(Intent);
+                    // Read once: a later resume, such as the one after a tag that OnNewIntent
+                    // handled, must not read the launching tag again.
+                    Intent = null;
                 }
             }
             // Foreground dispatch has to be set again on every resume because OnPause always turns
