@@ -82,10 +82,11 @@ namespace TorvoVik.Droid
         public void OnActivityStopped(Activity activity)
         {
             _stopped++;
-            // Counts are running totals. Opening one screen and leaving it gives resumed 1,
-            // stopped 1, so caches flush; if a second screen resumes before the first stops,
-            // resumed 2 against stopped 1 skips the flush.
-            if (_resumed == _stopped)
+            // Counts are running totals. Opening one screen and leaving it gives started 1,
+            // stopped 1, so caches flush; if a second screen starts before the first stops,
+            // started 2 against stopped 1 skips the flush. A pause and resume without a stop,
+            // as around a new intent, leaves the counts even.
+            if (_started == _stopped)
             {
                 Log.Warn("TellaroApplication", "Application backgrounded.");
                 // Wait() blocks until each flush completes, so both caches are written before this

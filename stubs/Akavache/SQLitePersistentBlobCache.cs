@@ -23,7 +23,7 @@ namespace Akavache.Sqlite3
         {
             if (databaseFile != ":memory:")
                 Directory.CreateDirectory(Path.GetDirectoryName(databaseFile));
-            _connection = new SqliteConnection("Data Source=" + databaseFile);
+            _connection = new SqliteConnection("Data Source=" + databaseFile + ";Pooling=False");
             _connection.Open();
             Run("CREATE TABLE IF NOT EXISTS CacheElement (Key TEXT PRIMARY KEY, TypeName TEXT NOT NULL, Value TEXT NOT NULL)");
         }

@@ -93,6 +93,7 @@ namespace StandIn
             // The app runs as on a device, not as in a unit test runner, and its main-thread
             // scheduler posts to the main loop as Android's handler does.
             Splat.ModeDetector.OverrideModeDetector(new OnDevice());
+            Android.Support.V7.App.AppCompatDelegate.DefaultNightMode = Android.Support.V7.App.AppCompatDelegate.ModeNightFollowSystem;
             RxApp.MainThreadScheduler = new System.Reactive.Concurrency.SynchronizationContextScheduler(MainLooper, true);
             AppResources = new AppResources(_appAssembly);
             Manifest = new Manifest(_appAssembly);
@@ -113,22 +114,13 @@ namespace StandIn
         public void Home() => MainLooper.Run(() =>
         {
             var top = _activities.LastOrDefault();
-            if (top == null) return;
+            if (top == null || InBackground) return;
+            InBackground = true;
             top.PerformPause();
             top.PerformStop();
         });
 
-        /// <summary>
-        /// The user comes back to the app.
-        /// </summary>
-        public void Return() => MainLooper.Run(() =>
-        {
-            var top = _activities.LastOrDefault();
-            if (top == null) return;
-            top.PerformStart();
-            top.PerformResume();
-            InvalidateOptionsMenu(top);
-        });
+        public bool InBackground { get; private set; }
 
         /// <summary>
         /// The system ends the backgrounded process: the app goes to the background first.

@@ -12,9 +12,12 @@ namespace MvvmCross.Core.Platform
 {
     public abstract class MvxSetup
     {
+        /// <summary>
+        /// Registers into the process's container; what a registration replaces stays resolvable
+        /// until then.
+        /// </summary>
         public virtual void Initialize()
         {
-            MvxSimpleIoCContainer.Initialize();
             Mvx.RegisterSingleton<IMvxLogProvider>(CreateLogProvider());
             Mvx.RegisterSingleton<IMvxMessenger>(new MvxMessengerHub());
             Mvx.RegisterSingleton<IMvxNavigationSerializer>(new MvxJsonNavigationSerializer());
