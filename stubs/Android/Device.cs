@@ -187,7 +187,7 @@ namespace StandIn
             activity.PerformPostCreate(state);
             activity.PerformResume();
             InvalidateOptionsMenu(activity);
-            Report("activity: " + type.Name);
+            Report($"activity: {type.Name} ({type.GetCustomAttribute<ActivityAttribute>()?.Label})");
             if (previous != null)
             {
                 previous.PerformStop();

@@ -321,6 +321,8 @@ namespace Android.Support.V4.App
                 fragment.FragmentTag = tag;
                 AddFragment(fragment);
                 added.Add(fragment);
+                if (containerId != 0)
+                    Device.Current.Report($"page: {fragment.GetType().Name} in {Device.Current.AppResources.NameOf(containerId)}");
             }
             if (transaction.AddsToBackStack)
             {
