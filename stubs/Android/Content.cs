@@ -225,8 +225,6 @@ namespace Android.OS
 
         public string GetString(string key) => Values.TryGetValue(key, out var value) ? value as string : null;
 
-        public void PutString(string key, string value) => Values[key] = value;
-
         public object Get(string key) => Values.TryGetValue(key, out var value) ? value : null;
 
         public void Put(string key, object value) => Values[key] = value;

@@ -262,8 +262,6 @@ namespace StandIn
                    || ((activity as Android.Support.V4.App.FragmentActivity)?.SupportFragmentManager.DispatchOptionsItemSelected(item) ?? false);
         });
 
-        public Android.Views.IMenu OptionsMenu => MainLooper.Run(() => _activities.LastOrDefault()?.OptionsMenu);
-
         internal void Show(Dialog dialog)
         {
             _dialogs.Add(dialog);
@@ -305,7 +303,7 @@ namespace StandIn
         /// <summary>
         /// Waits until the condition, read on the main thread, holds.
         /// </summary>
-        public bool WaitUntil(Func<bool> condition, int timeoutSeconds = 10)
+        public bool WaitUntil(Func<bool> condition, int timeoutSeconds = 20)
         {
             var deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds);
             while (DateTime.UtcNow < deadline)

@@ -249,7 +249,6 @@ namespace Android.Gms.Maps
                 marker.ShowInfoWindow();
         }
 
-        public void ClickMap(LatLng point) => MapClick?.Invoke(this, new MapClickEventArgs { Point = point });
         public void LongClickMap(LatLng point) => MapLongClick?.Invoke(this, new MapLongClickEventArgs { Point = point });
         public void ClickInfoWindow(Marker marker) => InfoWindowClick?.Invoke(this, new InfoWindowClickEventArgs { Marker = marker });
         public void LongClickInfoWindow(Marker marker) => InfoWindowLongClick?.Invoke(this, new InfoWindowLongClickEventArgs { Marker = marker });

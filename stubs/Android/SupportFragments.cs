@@ -95,7 +95,6 @@ namespace Android.Support.V4.App
         public string Tag => FragmentTag;
         public Android.Content.Res.Resources Resources => Activity.Resources;
         public bool HasOptionsMenu { get; set; }
-        public bool IsAdded => State > Initializing;
         public FragmentManager FragmentManager => Manager;
         public FragmentManager ChildFragmentManager => _children ??= new FragmentManager(Activity, this);
 
@@ -287,7 +286,6 @@ namespace Android.Support.V4.App
         public event EventHandler BackStackChanged;
 
         public IReadOnlyList<Fragment> Fragments => _added;
-        public int BackStackEntryCount => _backStack.Count;
 
         public FragmentTransaction BeginTransaction() => new FragmentTransaction(this);
 

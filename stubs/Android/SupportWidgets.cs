@@ -98,8 +98,7 @@ namespace Android.Support.V7.Widget
 
         public abstract class LayoutManager : Java.Lang.Object
         {
-            public int ScrolledTo { get; private set; }
-            public virtual void ScrollToPosition(int position) => ScrolledTo = position;
+            public virtual void ScrollToPosition(int position) { }
         }
 
         public abstract class ViewHolder : Java.Lang.Object

@@ -99,13 +99,6 @@ namespace Android.Views
             return true;
         }
 
-        public bool PerformLongClick()
-        {
-            if (!Enabled)
-                return false;
-            LongClick?.Invoke(this, new LongClickEventArgs { Handled = true });
-            return true;
-        }
 
         public virtual View FindViewById(int id) => Id == id && id != 0 ? this : null;
 

@@ -16,7 +16,7 @@ namespace MvvmCross.Core.ViewModels
             _canExecute = canExecute;
         }
 
-        public event EventHandler CanExecuteChanged;
+        public event EventHandler CanExecuteChanged { add { } remove { } }
 
         public bool CanExecute(object parameter = null) => _canExecute == null || _canExecute();
 
@@ -25,8 +25,6 @@ namespace MvvmCross.Core.ViewModels
             if (CanExecute(parameter))
                 _execute();
         }
-
-        public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public class MvxCommand<T> : ICommand
@@ -40,7 +38,7 @@ namespace MvvmCross.Core.ViewModels
             _canExecute = canExecute;
         }
 
-        public event EventHandler CanExecuteChanged;
+        public event EventHandler CanExecuteChanged { add { } remove { } }
 
         public bool CanExecute(object parameter) => _canExecute == null || _canExecute((T)parameter);
 
@@ -49,8 +47,6 @@ namespace MvvmCross.Core.ViewModels
             if (CanExecute(parameter))
                 _execute((T)parameter);
         }
-
-        public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public interface IMvxAsyncCommand : ICommand

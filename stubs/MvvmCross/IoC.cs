@@ -31,8 +31,6 @@ namespace MvvmCross.Platform.IoC
             _factories[type] = () => lazy.Value;
         }
 
-        public bool CanResolve(Type type) => _factories.ContainsKey(type);
-
         public object Resolve(Type type)
         {
             if (_factories.TryGetValue(type, out var factory))
@@ -98,8 +96,6 @@ namespace MvvmCross.Platform
     public static class Mvx
     {
         public static T Resolve<T>() where T : class => (T)MvxSimpleIoCContainer.Instance.Resolve(typeof(T));
-
-        public static bool CanResolve<T>() where T : class => MvxSimpleIoCContainer.Instance.CanResolve(typeof(T));
 
         public static void RegisterSingleton<T>(T instance) where T : class =>
             MvxSimpleIoCContainer.Instance.Register(typeof(T), () => instance);
