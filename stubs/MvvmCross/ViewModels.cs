@@ -48,8 +48,6 @@ namespace MvvmCross.Core.ViewModels
     {
         void Prepare();
         Task Initialize();
-        void SaveState(IMvxBundle state);
-        void ReloadState(IMvxBundle state);
     }
 
     public interface IMvxViewModel<TParameter> : IMvxViewModel
@@ -66,10 +64,6 @@ namespace MvvmCross.Core.ViewModels
         }
 
         public virtual Task Initialize() => Task.CompletedTask;
-
-        public void SaveState(IMvxBundle state) => SaveStateToBundle(state);
-
-        public void ReloadState(IMvxBundle state) => ReloadFromBundle(state);
 
         protected virtual void SaveStateToBundle(IMvxBundle bundle)
         {
