@@ -412,7 +412,7 @@ namespace MvvmCross.Binding.Droid.BindingContext
 
         public View BindingInflate(int resourceId, ViewGroup viewGroup, bool attachToRoot)
         {
-            var inflater = new LayoutInflater(_context) { Factory = this };
+            var inflater = new LayoutInflater(_context ?? LayoutInflaterHolder.LayoutInflater.Context) { Factory = this };
             var previous = _inflating;
             _inflating = this;
             try

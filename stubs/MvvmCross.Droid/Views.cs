@@ -114,28 +114,18 @@ namespace MvvmCross.Droid.Support.V7.AppCompat
     public class MvxAppCompatDialogFragment<TViewModel> : Android.Support.V7.App.AppCompatDialogFragment, IMvxView, MvvmCross.Droid.Support.V4.IMvxFragmentView
         where TViewModel : class, IMvxViewModel
     {
-        object _dataContext;
+        public MvxAppCompatDialogFragment() => BindingContext = new MvxAndroidBindingContext(null, this);
 
-        public MvxAppCompatDialogFragment()
-        {
-        }
-
-        protected MvxAppCompatDialogFragment(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer)
-        {
-        }
+        protected MvxAppCompatDialogFragment(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) =>
+            BindingContext = new MvxAndroidBindingContext(null, this);
 
         public IMvxBindingContext BindingContext { get; set; }
         public LayoutInflater LayoutInflater => Activity.LayoutInflater;
 
         public object DataContext
         {
-            get => BindingContext?.DataContext ?? _dataContext;
-            set
-            {
-                _dataContext = value;
-                if (BindingContext != null)
-                    BindingContext.DataContext = value;
-            }
+            get => BindingContext.DataContext;
+            set => BindingContext.DataContext = value;
         }
 
         public TViewModel ViewModel
@@ -147,15 +137,14 @@ namespace MvvmCross.Droid.Support.V7.AppCompat
         public override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
-            this.EnsureBindingContextIsSet();
-            BindingContext.DataContext = _dataContext ??= MvxViewExtensions.Restored(savedInstanceState);
+            DataContext ??= MvxViewExtensions.Restored(savedInstanceState);
         }
 
         public override void OnSaveInstanceState(Bundle outState) => outState.Put(MvxViewExtensions.ViewModelState, DataContext);
 
         public override void OnDestroyView()
         {
-            BindingContext?.ClearAllBindings();
+            BindingContext.ClearAllBindings();
             base.OnDestroyView();
         }
     }
@@ -206,11 +195,16 @@ namespace MvvmCross.Droid.Support.V4
 
     public static class MvxFragmentExtensions
     {
-        public static void EnsureBindingContextIsSet(this IMvxFragmentView fragment)
-        {
-            if (fragment.BindingContext == null)
-                fragment.BindingContext = new MvxAndroidBindingContext(((Android.Support.V4.App.Fragment)fragment).Activity, fragment);
-        }
+        public static void EnsureBindingContextIsSet(this IMvxFragmentView fragment) =>
+            fragment.BindingContext ??= new MvxAndroidBindingContext(null, fragment);
+
+        /// <summary>
+        /// A fragment that Android made again gets back its saved view model; one made without a
+        /// view model gets a new one.
+        /// </summary>
+        internal static void EnsureViewModel(this IMvxFragmentView fragment, Bundle savedInstanceState, Type viewModelType) =>
+            fragment.BindingContext.DataContext ??= MvxViewExtensions.Restored(savedInstanceState)
+                                                   ?? MvxViewModelLoader.LoadViewModel(new MvxViewModelRequest(viewModelType));
 
         public static View BindingInflate(this IMvxFragmentView fragment, int resourceId, ViewGroup viewGroup, bool attachToRoot = true)
         {
@@ -219,23 +213,18 @@ namespace MvvmCross.Droid.Support.V4
         }
     }
 
-    public class MvxFragment<TViewModel> : Android.Support.V4.App.Fragment, IMvxView, MvvmCross.Droid.Support.V4.IMvxFragmentView
+    public class MvxFragment<TViewModel> : Android.Support.V4.App.Fragment, IMvxView, IMvxFragmentView
         where TViewModel : class, IMvxViewModel
     {
-        object _dataContext;
+        public MvxFragment() => BindingContext = new MvxAndroidBindingContext(null, this);
 
         public IMvxBindingContext BindingContext { get; set; }
         public LayoutInflater LayoutInflater => Activity.LayoutInflater;
 
         public object DataContext
         {
-            get => BindingContext?.DataContext ?? _dataContext;
-            set
-            {
-                _dataContext = value;
-                if (BindingContext != null)
-                    BindingContext.DataContext = value;
-            }
+            get => BindingContext.DataContext;
+            set => BindingContext.DataContext = value;
         }
 
         public TViewModel ViewModel
@@ -247,16 +236,14 @@ namespace MvvmCross.Droid.Support.V4
         public override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
-            this.EnsureBindingContextIsSet();
-            BindingContext.DataContext = _dataContext ??= MvxViewExtensions.Restored(savedInstanceState)
-                                                          ?? MvxViewModelLoader.LoadViewModel(new MvxViewModelRequest(typeof(TViewModel)));
+            this.EnsureViewModel(savedInstanceState, typeof(TViewModel));
         }
 
         public override void OnSaveInstanceState(Bundle outState) => outState.Put(MvxViewExtensions.ViewModelState, DataContext);
 
         public override void OnDestroyView()
         {
-            BindingContext?.ClearAllBindings();
+            BindingContext.ClearAllBindings();
             base.OnDestroyView();
         }
     }
@@ -267,23 +254,18 @@ namespace MvvmCross.Droid.Support.V7.Preference
     using MvvmCross.Binding.Bindings.Target.Construction;
     using Android.Support.V7.Preferences;
 
-    public abstract class MvxPreferenceFragmentCompat<TViewModel> : PreferenceFragmentCompat, IMvxView, MvvmCross.Droid.Support.V4.IMvxFragmentView
+    public abstract class MvxPreferenceFragmentCompat<TViewModel> : PreferenceFragmentCompat, IMvxView, IMvxFragmentView
         where TViewModel : class, IMvxViewModel
     {
-        object _dataContext;
+        protected MvxPreferenceFragmentCompat() => BindingContext = new MvxAndroidBindingContext(null, this);
 
         public IMvxBindingContext BindingContext { get; set; }
         public LayoutInflater LayoutInflater => Activity.LayoutInflater;
 
         public object DataContext
         {
-            get => BindingContext?.DataContext ?? _dataContext;
-            set
-            {
-                _dataContext = value;
-                if (BindingContext != null)
-                    BindingContext.DataContext = value;
-            }
+            get => BindingContext.DataContext;
+            set => BindingContext.DataContext = value;
         }
 
         public TViewModel ViewModel
@@ -294,9 +276,7 @@ namespace MvvmCross.Droid.Support.V7.Preference
 
         public override void OnCreate(Bundle savedInstanceState)
         {
-            this.EnsureBindingContextIsSet();
-            BindingContext.DataContext = _dataContext ??= MvxViewExtensions.Restored(savedInstanceState)
-                                                          ?? MvxViewModelLoader.LoadViewModel(new MvxViewModelRequest(typeof(TViewModel)));
+            this.EnsureViewModel(savedInstanceState, typeof(TViewModel));
             base.OnCreate(savedInstanceState);
         }
 
@@ -304,7 +284,7 @@ namespace MvvmCross.Droid.Support.V7.Preference
 
         public override void OnDestroyView()
         {
-            BindingContext?.ClearAllBindings();
+            BindingContext.ClearAllBindings();
             base.OnDestroyView();
         }
     }
