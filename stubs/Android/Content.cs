@@ -82,12 +82,6 @@ namespace Android.Content
             return this;
         }
 
-        public Intent PutExtra(string name, OS.IParcelable value)
-        {
-            _extras[name] = value;
-            return this;
-        }
-
         public Intent PutExtra(string name, OS.IParcelable[] value)
         {
             _extras[name] = value;
