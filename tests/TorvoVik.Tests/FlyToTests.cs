@@ -37,7 +37,10 @@ namespace TorvoVik.Tests
             MapPage();
 
             var dialog = OpenFlyTo();
+            Assert.False(OnMain(() => dialog.GetButton(-1).Enabled), "OK enabled on the empty form");
             Type(dialog, Resource.Id.entry_latitude, "59.95");
+            Type(dialog, Resource.Id.entry_longitude, "200");
+            Assert.False(OnMain(() => dialog.GetButton(-1).Enabled), "OK enabled by an invalid first entry");
             Type(dialog, Resource.Id.entry_longitude, "10.7");
             Until(() => dialog.GetButton(-1).Enabled, "OK enabled");
             Type(dialog, Resource.Id.entry_latitude, "95");

@@ -47,10 +47,10 @@ namespace TorvoVik.Droid.Views
 
             // The buttons exist only once the dialog is shown, so this subscription starts in
             // OnStart and not in OnCreateDialog.
-            _buttonValid = ViewModel.ObservableForProperty(vm => vm.IsValid).Subscribe(o =>
+            _buttonValid = ViewModel.WhenAnyValue(vm => vm.IsValid).Subscribe(valid =>
             {
                 var ok = ((AlertDialog) Dialog).GetButton((int) DialogButtonType.Positive);
-                ok.Enabled = o.Value;
+                ok.Enabled = valid;
             });
         }
 
