@@ -62,6 +62,13 @@ namespace Android.Views
         {
             Context = context;
             Attributes = attrs;
+            // As on Android, the layout's attributes apply as the view is made, before any binding.
+            Visibility = attrs?.GetAttributeValue(AppResources.AndroidNs.NamespaceName, "visibility") switch
+            {
+                "gone" => ViewStates.Gone,
+                "invisible" => ViewStates.Invisible,
+                _ => ViewStates.Visible,
+            };
         }
 
         public Context Context { get; internal set; }
@@ -305,14 +312,6 @@ namespace Android.Views
             var view = Factory?.OnCreateView(element.Name.LocalName, Context, attrs) ?? CreateView(element.Name.LocalName, attrs);
             if (element.Attribute(AppResources.AndroidNs + "id") is XAttribute id)
                 view.Id = Device.Current.AppResources.IdOf(id.Value);
-            view.Visibility = element.Attribute(AppResources.AndroidNs + "visibility")?.Value switch
-            {
-                "gone" => ViewStates.Gone,
-                "invisible" => ViewStates.Invisible,
-                _ => ViewStates.Visible,
-            };
-            if (view is Android.Widget.TextView text && element.Attribute(AppResources.AndroidNs + "text") is XAttribute value)
-                text.Text = Device.Current.AppResources.Text(value.Value);
             if (view is ViewGroup group)
                 foreach (var child in element.Elements())
                     group.AddView(Create(child));
@@ -372,7 +371,11 @@ namespace Android.Widget
     {
         string _text = "";
 
-        public TextView(Context context, IAttributeSet attrs = null) : base(context, attrs) { }
+        public TextView(Context context, IAttributeSet attrs = null) : base(context, attrs)
+        {
+            if (attrs?.GetAttributeValue(AppResources.AndroidNs.NamespaceName, "text") is string text)
+                _text = Device.Current.AppResources.Text(text);
+        }
 
         /// <summary>
         /// Every change raises TextChanged, whether the user typed it or the app set it.

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using Android.Support.Design.Widget;
 using Android.Support.V7.Widget;
 using Android.Widget;
@@ -56,6 +57,8 @@ namespace TorvoVik.Tests
             Type(form, Resource.Id.entry_longitude, "10.76");
         }
 
+        bool Sending() => OnMain(() => Find<ProgressBar>(Resource.Id.emplace_sending).IsShown);
+
         Button Save(AddSensorViewFragment form) => OnMain(() => (Button)form.View.FindViewById(Resource.Id.add_sensor_save));
 
         [Fact]
@@ -63,17 +66,28 @@ namespace TorvoVik.Tests
         {
             StartServer("[{\"id\":\"1002\",\"latitude\":1,\"longitude\":2},{\"id\":\"1001\",\"latitude\":1,\"longitude\":2},{\"id\":\"1003\",\"latitude\":1,\"longitude\":2}]");
             StartApp();
+            MapPage();
+            // The sensors arrive after the queued changes are sent, so from now on nothing is sent.
+            Until(() => Mvx.Resolve<ISensorService>().SensorCache.Count == 3, "the sensors");
             OpenEmplace();
+            Assert.False(Sending(), "the sending indicator while nothing is sent");
             Until(() => OnMain(() => string.Join(",", SensorList.Children.Select(Title))) == "1001,1002,1003", "the sensors by id");
 
             DeleteRow("1002");
             Until(() => Status("/api/sensors/1002") == HttpStatusCode.NotFound, "the deletion on the server");
             Until(() => OnMain(() => string.Join(",", SensorList.Children.Select(Title))) == "1001,1003", "the row gone");
 
+            // In the server's place, a port that takes the request and never answers, until it closes.
+            var port = new System.Uri(ServerUrl).Port;
             StopServer();
+            var silent = new TcpListener(IPAddress.Loopback, port);
+            silent.Start();
             DeleteRow("1003");
+            Until(Sending, "the sending indicator while the delete runs");
+            silent.Stop();
             var pending = Mvx.Resolve<ISensorService>().PendingSensorUpdates;
             Until(() => pending.Items.Any(u => u.SensorId == "1003" && u.PendingOperation == PendingSensorUpdate.Operation.Delete), "the queued deletion");
+            Until(() => !Sending(), "the sending indicator hidden again");
         }
 
         [Fact]
@@ -84,6 +98,8 @@ namespace TorvoVik.Tests
             var emplace = OpenEmplace();
             Until(() => SensorList.ChildCount == 2, "the sensors");
             var form = OpenAddForm(emplace);
+            Assert.Equal("latlon", ShownSections(form.View.FindViewById));
+            Assert.False(OnMain(() => form.View.FindViewById(Resource.Id.add_sensor_saving).IsShown), "the saving indicator before a save");
 
             Type(form, Resource.Id.add_sensor_id, "3001");
             Type(form, Resource.Id.add_sensor_id, "1001");

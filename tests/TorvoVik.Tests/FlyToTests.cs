@@ -38,6 +38,7 @@ namespace TorvoVik.Tests
 
             var dialog = OpenFlyTo();
             Assert.False(OnMain(() => dialog.GetButton(-1).Enabled), "OK enabled on the empty form");
+            Assert.Equal("latlon", ShownSections(dialog.FindViewById));
             Type(dialog, Resource.Id.entry_latitude, "59.95");
             Type(dialog, Resource.Id.entry_longitude, "200");
             Assert.False(OnMain(() => dialog.GetButton(-1).Enabled), "OK enabled by an invalid first entry");
@@ -53,6 +54,7 @@ namespace TorvoVik.Tests
             settings.SetCoordinateSystem(CoordinateSystem.Utm);
             var utm = GeoConversions.LatLonToUtm(60.1, 10.9);
             dialog = OpenFlyTo();
+            Until(() => ShownSections(dialog.FindViewById) == "utm", "only the UTM section");
             Type(dialog, Resource.Id.entry_utm_zone, utm.Zone.ToString());
             OnMain(() => ((CheckBox)dialog.FindViewById(Resource.Id.entry_utm_north)).Checked = true);
             Type(dialog, Resource.Id.entry_easting, utm.X.ToString("R"));

@@ -178,6 +178,13 @@ namespace TorvoVik.Tests
         protected List<string> Rows(ViewGroup list, int textId) =>
             OnMain(() => list.Children.Select(row => ((TextView)row.FindViewById(textId)).Text).ToList());
 
+        /// <summary>
+        /// Which of the coordinate entry's sections show: "latlon", "utm" and "mgrs".
+        /// </summary>
+        protected string ShownSections(Func<int, View> find) => OnMain(() => string.Join(",",
+            new[] { (Resource.Id.entry_latitude, "latlon"), (Resource.Id.entry_utm_zone, "utm"), (Resource.Id.entry_mgrs, "mgrs") }
+                .Where(section => find(section.Item1).IsShown).Select(section => section.Item2)));
+
         public override void Dispose()
         {
             Device?.Dispose();
