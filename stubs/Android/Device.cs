@@ -123,6 +123,19 @@ namespace StandIn
         public bool InBackground { get; private set; }
 
         /// <summary>
+        /// An intent that reaches the app in the background first starts its top activity again,
+        /// which stays paused until the intent is handled. True when it did.
+        /// </summary>
+        bool BringForward()
+        {
+            if (!InBackground)
+                return false;
+            InBackground = false;
+            _activities.LastOrDefault()?.PerformStart();
+            return true;
+        }
+
+        /// <summary>
         /// The system ends the backgrounded process: the app goes to the background first.
         /// </summary>
         public void Dispose()
@@ -157,6 +170,7 @@ namespace StandIn
                 return;
             }
 
+            var paused = BringForward();
             var top = _activities.LastOrDefault();
             var existing = _activities.LastOrDefault(a => a.GetType() == type);
             if (existing != null && intent.Flags.HasFlag(ActivityFlags.ClearTop))
@@ -167,18 +181,20 @@ namespace StandIn
             }
             if (top != null && top.GetType() == type && (intent.Flags.HasFlag(ActivityFlags.SingleTop) || intent.Flags.HasFlag(ActivityFlags.ClearTop)))
             {
-                top.PerformPause();
+                if (!paused)
+                    top.PerformPause();
                 top.PerformNewIntent(intent);
                 top.PerformResume();
                 return;
             }
 
-            Launch(type, intent, null, top);
+            Launch(type, intent, null, top, paused);
         });
 
-        void Launch(Type type, Intent intent, Bundle state, Activity previous)
+        void Launch(Type type, Intent intent, Bundle state, Activity previous, bool previousPaused = false)
         {
-            previous?.PerformPause();
+            if (!previousPaused)
+                previous?.PerformPause();
             var activity = (Activity)Activator.CreateInstance(type);
             activity.Intent = intent;
             _activities.Add(activity);
@@ -339,16 +355,18 @@ namespace StandIn
             });
             MainLooper.Run(() =>
             {
+                var paused = BringForward();
                 var top = _activities.LastOrDefault();
                 if (top != null && Android.Nfc.NfcAdapter.HasForegroundDispatch(top))
                 {
-                    top.PerformPause();
+                    if (!paused)
+                        top.PerformPause();
                     top.PerformNewIntent(intent);
                     top.PerformResume();
                     return;
                 }
                 var handler = _appAssembly.GetTypes().First(t => t.GetCustomAttributes<IntentFilterAttribute>().Any(f => f.Actions.Contains(intent.Action)));
-                Launch(handler, new Intent(Application, handler) { Action = intent.Action }.PutExtra(Android.Nfc.NfcAdapter.ExtraNdefMessages, intent.GetParcelableArrayExtra(Android.Nfc.NfcAdapter.ExtraNdefMessages)), null, top);
+                Launch(handler, new Intent(Application, handler) { Action = intent.Action }.PutExtra(Android.Nfc.NfcAdapter.ExtraNdefMessages, intent.GetParcelableArrayExtra(Android.Nfc.NfcAdapter.ExtraNdefMessages)), null, top, paused);
             });
         }
 

@@ -20,8 +20,8 @@ namespace TorvoVik.Tests
 
         protected AppStore()
         {
-            BlobCache.Shutdown();
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataFolder);
+            Discard();
             MvxSimpleIoCContainer.Initialize();
             Mvx.RegisterSingleton<IMvxLogProvider>(new MvxSerilogLogProvider());
             ReactiveUI.RxApp.MainThreadScheduler = System.Reactive.Concurrency.CurrentThreadScheduler.Instance;
@@ -31,6 +31,17 @@ namespace TorvoVik.Tests
         /// Closes the stores so that what comes next reads them again from disk, as after a restart.
         /// </summary>
         protected static void Restart() => BlobCache.Shutdown();
+
+        /// <summary>
+        /// Closes the stores without writing what they still hold, as when the process is killed:
+        /// an earlier test's app that still writes in the background leaves nothing behind.
+        /// </summary>
+        protected static void Discard()
+        {
+            foreach (var cache in new[] { BlobCache.LocalMachine, BlobCache.UserAccount, BlobCache.InMemory })
+                cache.Dispose();
+            BlobCache.LocalMachine = BlobCache.UserAccount = BlobCache.InMemory = null;
+        }
 
         public virtual void Dispose()
         {

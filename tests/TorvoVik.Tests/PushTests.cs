@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reactive.Linq;
 using Android.Widget;
 using MvvmCross.Droid.Support.V7.RecyclerView;
+using MvvmCross.Platform;
+using TorvoVik.Core.Interfaces;
 using TorvoVik.Core.ViewModels;
 using TorvoVik.Droid;
 using Xunit;
@@ -68,9 +71,17 @@ namespace TorvoVik.Tests
             Navigate(Resource.Id.nav_settings);
             Until(() => Main.SupportFragmentManager.FindFragmentById(Resource.Id.content_frame) is TorvoVik.Droid.Views.SettingsViewFragment, "the settings page");
 
+            Device.Home();
             Device.TapNotification(0);
             MapPage();
             Until(() => Map.CameraPosition.Target.Latitude == 59.9152 && Map.CameraPosition.Target.Longitude == 10.749, "the map on 1002");
+
+            // The tap brought the app forward, so going home again flushes what changed since.
+            Mvx.Resolve<IUserSettingsService>().SetAuthorizationToken("set after the tap");
+            Device.Home();
+            RestartApp();
+            MapPage();
+            Assert.Equal("set after the tap", Mvx.Resolve<IUserSettingsService>().AuthorizationToken.FirstAsync().Wait());
         }
 
         [Fact]

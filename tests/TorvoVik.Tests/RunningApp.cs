@@ -101,9 +101,7 @@ namespace TorvoVik.Tests
         protected void RestartApp()
         {
             Device.Dispose();
-            foreach (var cache in new[] { BlobCache.LocalMachine, BlobCache.UserAccount, BlobCache.InMemory })
-                cache.Dispose();
-            BlobCache.LocalMachine = BlobCache.UserAccount = BlobCache.InMemory = null;
+            Discard();
             Device = new Device(typeof(TellaroApplication).Assembly, DataFolder);
             Device.Start();
         }
