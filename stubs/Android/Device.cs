@@ -181,15 +181,23 @@ namespace StandIn
             }
             if (top != null && top.GetType() == type && (intent.Flags.HasFlag(ActivityFlags.SingleTop) || intent.Flags.HasFlag(ActivityFlags.ClearTop)))
             {
-                if (!paused)
-                    top.PerformPause();
-                top.PerformNewIntent(intent);
-                top.PerformResume();
+                DeliverNewIntent(top, intent, paused);
                 return;
             }
 
             Launch(type, intent, null, top, paused);
         });
+
+        /// <summary>
+        /// The activity on top gets the intent: it is paused for it, unless it is paused already.
+        /// </summary>
+        static void DeliverNewIntent(Activity top, Intent intent, bool paused)
+        {
+            if (!paused)
+                top.PerformPause();
+            top.PerformNewIntent(intent);
+            top.PerformResume();
+        }
 
         void Launch(Type type, Intent intent, Bundle state, Activity previous, bool previousPaused = false)
         {
@@ -359,10 +367,7 @@ namespace StandIn
                 var top = _activities.LastOrDefault();
                 if (top != null && Android.Nfc.NfcAdapter.HasForegroundDispatch(top))
                 {
-                    if (!paused)
-                        top.PerformPause();
-                    top.PerformNewIntent(intent);
-                    top.PerformResume();
+                    DeliverNewIntent(top, intent, paused);
                     return;
                 }
                 var handler = _appAssembly.GetTypes().First(t => t.GetCustomAttributes<IntentFilterAttribute>().Any(f => f.Actions.Contains(intent.Action)));
