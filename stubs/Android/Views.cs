@@ -29,6 +29,21 @@ namespace Android.Util
     }
 }
 
+namespace Android.Graphics
+{
+    /// <summary>
+    /// A colour as one ARGB value.
+    /// </summary>
+    public struct Color
+    {
+        readonly int _argb;
+
+        public Color(int argb) => _argb = argb;
+
+        public int ToArgb() => _argb;
+    }
+}
+
 namespace Android.Views
 {
     public enum ViewStates
@@ -393,6 +408,10 @@ namespace Android.Widget
         }
 
         public event EventHandler<TextChangedEventArgs> TextChanged;
+
+        public int CurrentTextColor { get; private set; }
+
+        public void SetTextColor(Android.Graphics.Color color) => CurrentTextColor = color.ToArgb();
     }
 
     public class EditText : TextView

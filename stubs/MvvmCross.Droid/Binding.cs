@@ -1,8 +1,8 @@
 // Working replacement for MvvmCross 5's data binding on Android, written from this app's callers
 // and layouts: "local:MvxBind" declarations applied at inflation, binding sets made in code, view
 // models' PropertyChanged followed along a property path, and the target bindings that the views
-// here use (text and checked both ways, clicks to commands, visibility, any other property one
-// way, and those that a registry adds).
+// here use (text and checked both ways, clicks to commands, visibility, text colour, any other
+// property one way, and those that a registry adds), with the Color plugin's NativeColor converter.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -18,6 +18,18 @@ using MvvmCross.Binding.Bindings.Target.Construction;
 using MvvmCross.Binding.Droid.BindingContext;
 using MvvmCross.Platform;
 using MvvmCross.Platform.Converters;
+
+namespace MvvmCross.Plugins.Color
+{
+    /// <summary>
+    /// An MvxColor as Android's colour.
+    /// </summary>
+    public class MvxNativeColorValueConverter : MvxValueConverter<global::MvvmCross.Platform.UI.MvxColor, Android.Graphics.Color>
+    {
+        protected override Android.Graphics.Color Convert(global::MvvmCross.Platform.UI.MvxColor value, Type targetType, object parameter, CultureInfo culture) =>
+            new Android.Graphics.Color(value.ARGB);
+    }
+}
 
 namespace MvvmCross.Binding.Bindings.Target.Construction
 {
@@ -51,6 +63,7 @@ namespace MvvmCross.Binding.Bindings.Target.Construction
             RegisterTwoWay(typeof(Android.Widget.EditText), "Text", "TextChanged");
             RegisterTwoWay(typeof(Android.Widget.CompoundButton), "Checked", "CheckedChange");
             RegisterTwoWay(typeof(global::MvvmCross.Droid.Support.V7.AppCompat.Widget.MvxAppCompatSpinner), "SelectedItem", "ItemSelected");
+            _converters["NativeColor"] = new global::MvvmCross.Plugins.Color.MvxNativeColorValueConverter();
         }
 
         internal (string Event, Func<EventArgs, object> NewValue)? TwoWay(Type targetType, string name) =>
@@ -152,7 +165,7 @@ namespace MvvmCross.Binding.BindingContext
             _description = description;
             _root = root;
             var target = description.Target;
-            _targetProperty = description.TargetName is "Click" or "Visible" or "Hidden" ? null : target.GetType().GetProperty(description.TargetName);
+            _targetProperty = description.TargetName is "Click" or "Visible" or "Hidden" or "TextColor" ? null : target.GetType().GetProperty(description.TargetName);
             if (description.TargetName == "Click" && target is View clickable)
             {
                 clickable.Click += OnClick;
@@ -203,7 +216,8 @@ namespace MvvmCross.Binding.BindingContext
         void SetTarget(object value)
         {
             var target = _description.Target;
-            if (_description.Converter != null)
+            // A source not there yet (no data context) has no value to convert.
+            if (_description.Converter != null && value != null)
                 value = _description.Converter.Convert(value, _targetProperty?.PropertyType ?? typeof(object), _description.ConverterParameter, CultureInfo.CurrentCulture);
             _updatingTarget = true;
             try
@@ -223,6 +237,10 @@ namespace MvvmCross.Binding.BindingContext
                         break;
                     case "Hidden":
                         ((View)target).Visibility = value is true ? ViewStates.Gone : ViewStates.Visible;
+                        break;
+                    case "TextColor":
+                        if (value is Android.Graphics.Color color)
+                            ((Android.Widget.TextView)target).SetTextColor(color);
                         break;
                     default:
                         var type = _targetProperty.PropertyType;
@@ -439,7 +457,7 @@ namespace MvvmCross.Binding.Droid.BindingContext
         }
 
         /// <summary>
-        /// "Target Source[, Converter=Name]" declarations, separated by ';'.
+        /// "Target Source[, Converter=Name]" or "Target Name(Source)" declarations, separated by ';'.
         /// </summary>
         static IEnumerable<MvxBindingDescription> Parse(string bind, View view)
         {
@@ -448,11 +466,18 @@ namespace MvvmCross.Binding.Droid.BindingContext
                 var parts = declaration.Split(',').Select(p => p.Trim()).ToArray();
                 var words = parts[0].Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
                 var converter = parts.Skip(1).Select(p => p.Split('=')).FirstOrDefault(p => p[0].Trim() == "Converter")?[1].Trim();
+                var source = words[1].Trim();
+                if (source.EndsWith(')'))
+                {
+                    var open = source.IndexOf('(');
+                    converter = source.Substring(0, open);
+                    source = source.Substring(open + 1, source.Length - open - 2).Trim();
+                }
                 yield return new MvxBindingDescription
                 {
                     Target = view,
                     TargetName = words[0],
-                    SourcePath = words[1].Trim(),
+                    SourcePath = source,
                     Converter = converter == null ? null : ((MvxTargetBindingFactoryRegistry)Mvx.Resolve<IMvxTargetBindingFactoryRegistry>()).Converter(converter),
                 };
             }

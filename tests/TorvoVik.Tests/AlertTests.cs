@@ -26,6 +26,8 @@ namespace TorvoVik.Tests
             Until(() => Device.Notifications.TryGetValue(0, out var n) && n.Title == "Sensor 1002 detected 'Footsteps'.", "the detection notification");
             var sensor = Mvx.Resolve<ISensorService>().SensorCache.Lookup("1002").Value;
             Assert.True(sensor.IsInPersistence);
+            Until(() => ShownOnRow(list, "1002", Resource.Id.sensor_persistent), "the persistence label");
+            Assert.False(ShownOnRow(list, "1002", Resource.Id.sensor_ack_timed_out), "a fresh alert shown as not acknowledged");
             Assert.InRange(DateTimeOffset.UtcNow - sensor.LastAlertTime, TimeSpan.Zero, TimeSpan.FromSeconds(10));
 
             OnMain(() => Map.ClickMarker(Map.Markers.Single(m => m.Title == "1002")));
@@ -33,6 +35,7 @@ namespace TorvoVik.Tests
             var info = (Android.Support.V7.App.AlertDialog)Device.Dialogs.Single();
             OnMain(() => info.GetButton(-1).PerformClick());
             Until(() => Rows(list, Resource.Id.sensor_alert).All(a => a == "NotTriggered"), "the alert reset");
+            Until(() => !ShownOnRow(list, "1002", Resource.Id.sensor_persistent), "the persistence label gone");
 
             Field("/field/alert", "{\"id\":\"1001\",\"status\":\"Vehicle\"}");
             Field("/field/alert", "{\"id\":\"1002\",\"status\":\"Tamper\"}");

@@ -27,6 +27,9 @@ namespace TorvoVik.Tests
             Until(() => string.Join(",", Rows(list, Resource.Id.sensor_id)) == "1001,2001", "the added and deleted sensors");
             Until(() => Device.Notifications.TryGetValue(0, out var n) && n.Title == "Sensor 1001 : Turned off", "the power notification");
             Assert.Throws<KeyNotFoundException>(() => BlobCache.LocalMachine.GetObject<Sensor>("Sensor_1002").Wait());
+            Until(() => ShownOnRow(list, "1001", Resource.Id.sensor_offline), "the offline label");
+            Field("/field/status", "{\"id\":\"1001\",\"status\":\"online\"}");
+            Until(() => !ShownOnRow(list, "1001", Resource.Id.sensor_offline), "the offline label gone");
         }
 
         [Fact]

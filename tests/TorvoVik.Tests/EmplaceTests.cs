@@ -4,8 +4,10 @@ using System.Net.Sockets;
 using Android.Support.Design.Widget;
 using Android.Support.V7.Widget;
 using Android.Widget;
+using MvvmCross.Droid.Support.V7.AppCompat.Widget;
 using MvvmCross.Droid.Support.V7.RecyclerView;
 using MvvmCross.Platform;
+using TorvoVik.Core;
 using TorvoVik.Core.Interfaces;
 using TorvoVik.Core.Models;
 using TorvoVik.Core.Server;
@@ -69,7 +71,8 @@ namespace TorvoVik.Tests
             MapPage();
             // The sensors arrive after the queued changes are sent, so from now on nothing is sent.
             Until(() => Mvx.Resolve<ISensorService>().SensorCache.Count == 3, "the sensors");
-            OpenEmplace();
+            OnMain(() => Find<Button>(MapPage().View, Resource.Id.showEmplace).PerformClick());
+            Until(() => Device.TopActivity is EmplaceView, "the emplace screen from the map page");
             Assert.False(Sending(), "the sending indicator while nothing is sent");
             Until(() => OnMain(() => string.Join(",", SensorList.Children.Select(Title))) == "1001,1002,1003", "the sensors by id");
 
@@ -97,24 +100,34 @@ namespace TorvoVik.Tests
             StartApp("secret");
             var emplace = OpenEmplace();
             Until(() => SensorList.ChildCount == 2, "the sensors");
+            var settings = Mvx.Resolve<IUserSettingsService>();
+            settings.SetCoordinateSystem(CoordinateSystem.Utm);
             var form = OpenAddForm(emplace);
-            Assert.Equal("latlon", ShownSections(form.View.FindViewById));
+            Until(() => ShownSections(form.View.FindViewById) == "utm", "only the UTM section");
             Assert.False(OnMain(() => form.View.FindViewById(Resource.Id.add_sensor_saving).IsShown), "the saving indicator before a save");
+            var zone = Find<MvxAppCompatSpinner>(form.View, Resource.Id.entry_utm_zone);
+            Assert.Equal(Enumerable.Range(1, 60), OnMain(() => zone.ItemsSource.Cast<int>().ToList()));
+            Device.SelectOptionsItem(Resource.Id.menu_manual_edit);
+            Device.FeedLocation(59.92, 10.76, 0);
+            Until(() => OnMain(() => zone.SelectedItem) is 32, "the GPS fix's zone");
 
             Type(form, Resource.Id.add_sensor_id, "3001");
             Type(form, Resource.Id.add_sensor_id, "1001");
             Until(() => ((TextView)form.View.FindViewById(Resource.Id.add_sensor_id_error)).Text == "Id must not be blank and must not already exist", "the existing id refused");
-            Fill(form, " ");
+            Type(form, Resource.Id.add_sensor_id, " ");
             Until(() => !Save(form).Enabled, "save disabled for a blank id");
-            Fill(form, "3001");
+            Type(form, Resource.Id.add_sensor_id, "3001");
             Until(() => Save(form).Enabled, "save enabled");
             OnMain(() => Save(form).PerformClick());
             Until(() => OnMain(() => SensorList.Children.Any(r => Title(r) == "3001")), "the new sensor back from the server");
-            Assert.Equal(59.92, Json<SensorData>(Get("/api/sensors/3001", "secret")).Latitude);
+            var saved = Json<SensorData>(Get("/api/sensors/3001", "secret"));
+            Assert.Equal((59.92, 10.76), (System.Math.Round(saved.Latitude, 6), System.Math.Round(saved.Longitude, 6)));
             Until(() => emplace.SupportFragmentManager.FindFragmentById(Resource.Id.add_sensor_frag) == null, "the form closed");
 
-            Mvx.Resolve<IUserSettingsService>().SetAuthorizationToken("wrong");
+            settings.SetAuthorizationToken("wrong");
+            settings.SetCoordinateSystem(CoordinateSystem.LatLon);
             form = OpenAddForm(emplace);
+            Until(() => ShownSections(form.View.FindViewById) == "latlon", "only the lat/lon section");
             Fill(form, "3002");
             Until(() => Save(form).Enabled, "save enabled");
             OnMain(() => Save(form).PerformClick());

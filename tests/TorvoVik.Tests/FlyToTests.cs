@@ -2,6 +2,7 @@ using System.Linq;
 using Android.Support.Design.Widget;
 using Android.Support.V7.App;
 using Android.Widget;
+using MvvmCross.Droid.Support.V7.AppCompat.Widget;
 using MvvmCross.Platform;
 using TorvoVik.Core;
 using TorvoVik.Core.Helpers;
@@ -55,7 +56,9 @@ namespace TorvoVik.Tests
             var utm = GeoConversions.LatLonToUtm(60.1, 10.9);
             dialog = OpenFlyTo();
             Until(() => ShownSections(dialog.FindViewById) == "utm", "only the UTM section");
-            Type(dialog, Resource.Id.entry_utm_zone, utm.Zone.ToString());
+            var zone = (MvxAppCompatSpinner)dialog.FindViewById(Resource.Id.entry_utm_zone);
+            Assert.Equal(Enumerable.Range(1, 60), OnMain(() => zone.ItemsSource.Cast<int>().ToList()));
+            OnMain(() => zone.SelectItem(utm.Zone - 1));
             OnMain(() => ((CheckBox)dialog.FindViewById(Resource.Id.entry_utm_north)).Checked = true);
             Type(dialog, Resource.Id.entry_easting, utm.X.ToString("R"));
             Type(dialog, Resource.Id.entry_northing, utm.Y.ToString("R"));

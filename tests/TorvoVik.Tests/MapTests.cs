@@ -5,6 +5,7 @@ using Android.Widget;
 using MvvmCross.Droid.Support.V7.AppCompat.Widget;
 using MvvmCross.Droid.Support.V7.RecyclerView;
 using MvvmCross.Platform;
+using MvvmCross.Platform.UI;
 using TorvoVik.Core;
 using TorvoVik.Core.Interfaces;
 using TorvoVik.Droid;
@@ -29,6 +30,8 @@ namespace TorvoVik.Tests
             MapPage();
             Until(() => List.ChildCount == 3, "the sensors");
             Assert.Empty(Map.Markers);
+            Assert.Equal(new[] { MvxColors.Green.ARGB, MvxColors.Yellow.ARGB, MvxColors.Red.ARGB },
+                OnMain(() => List.Children.Select(row => ((TextView)row.FindViewById(Resource.Id.sensor_signal)).CurrentTextColor)));
 
             TapRow(List, Resource.Id.sensor_id, "1001");
             Until(() => Map.Markers.Count == 2, "the markers in view");

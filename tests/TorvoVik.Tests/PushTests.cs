@@ -31,8 +31,9 @@ namespace TorvoVik.Tests
                 ["data"] = "{\"id\":\"1001\",\"status\":\"Activity\",\"persistent\":false,\"timeStamp\":" + fiveMinutesAgo + "}",
             });
             Until(() => Rows(list, Resource.Id.sensor_alert).First() == "Activity", "the pushed alert");
-            var alerted = OnMain(() => MapPage().ViewModel.SortedSensorList.First());
-            Until(() => alerted.IsAcknowledgementTimedOut, "the acknowledgement timed out after two minutes");
+            Until(() => ShownOnRow(list, "1001", Resource.Id.sensor_ack_timed_out), "the acknowledgement timed out after two minutes");
+            OnMain(() => Find<Button>(MapPage().View, Resource.Id.clearAlerts).PerformClick());
+            Until(() => !ShownOnRow(list, "1001", Resource.Id.sensor_ack_timed_out), "the label gone with the reset");
 
             Device.DeliverPushMessage("server", new Dictionary<string, string>
             {

@@ -177,6 +177,12 @@ namespace TorvoVik.Tests
             OnMain(() => list.Children.Select(row => ((TextView)row.FindViewById(textId)).Text).ToList());
 
         /// <summary>
+        /// Whether the view shows on the sensor's row of the map page's list.
+        /// </summary>
+        protected bool ShownOnRow(ViewGroup list, string sensorId, int viewId) =>
+            OnMain(() => list.Children.Single(row => ((TextView)row.FindViewById(Resource.Id.sensor_id)).Text == sensorId).FindViewById(viewId).IsShown);
+
+        /// <summary>
         /// Which of the coordinate entry's sections show: "latlon", "utm" and "mgrs".
         /// </summary>
         protected string ShownSections(Func<int, View> find) => OnMain(() => string.Join(",",
