@@ -236,19 +236,51 @@ namespace Android.App
     [Flags]
     public enum PendingIntentFlags
     {
+        UpdateCurrent = 0x08000000,
         OneShot = 0x40000000,
     }
 
     public class PendingIntent
     {
-        PendingIntent(Intent intent) => Intent = intent;
+        readonly (int, Type, string) _key;
+        bool _oneShot;
 
-        public Intent Intent { get; }
+        PendingIntent((int, Type, string) key, Intent intent)
+        {
+            _key = key;
+            Intent = intent;
+        }
 
-        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) =>
-            new PendingIntent(intent);
+        public Intent Intent { get; private set; }
 
-        public void Send() => Device.Current.StartActivity(Intent);
+        /// <summary>
+        /// As on Android: while one is live for the request code and an intent for the same
+        /// component and action, that one is given back, with the new intent's extras only under
+        /// UpdateCurrent; a one-shot one is no longer live once sent.
+        /// </summary>
+        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags)
+        {
+            var live = Device.Current.PendingIntents;
+            lock (live)
+            {
+                var key = (requestCode, intent.Component?.Type, intent.Action);
+                if (!live.TryGetValue(key, out var pending))
+                    live[key] = pending = new PendingIntent(key, intent);
+                else if (flags.HasFlag(PendingIntentFlags.UpdateCurrent))
+                    pending.Intent = intent;
+                pending._oneShot = flags.HasFlag(PendingIntentFlags.OneShot);
+                return pending;
+            }
+        }
+
+        public void Send()
+        {
+            var live = Device.Current.PendingIntents;
+            lock (live)
+                if (_oneShot && live.GetValueOrDefault(_key) == this)
+                    live.Remove(_key);
+            Device.Current.StartActivity(Intent);
+        }
     }
 
     public enum NotificationImportance

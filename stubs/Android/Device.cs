@@ -67,6 +67,11 @@ namespace StandIn
         public List<Intent> StartedIntents { get; } = new List<Intent>();
 
         /// <summary>
+        /// The pending intents that are live, by request code, component and action.
+        /// </summary>
+        internal Dictionary<(int, Type, string), PendingIntent> PendingIntents { get; } = new Dictionary<(int, Type, string), PendingIntent>();
+
+        /// <summary>
         /// Exceptions that reached the main loop: the app would have crashed.
         /// </summary>
         public List<Exception> Crashes { get; } = new List<Exception>();

@@ -95,6 +95,7 @@ namespace Android.Support.V4.App
         public string Tag => FragmentTag;
         public Android.Content.Res.Resources Resources => Activity.Resources;
         public bool HasOptionsMenu { get; set; }
+        public bool IsRemoving { get; internal set; }
         public FragmentManager FragmentManager => Manager;
         public FragmentManager ChildFragmentManager => _children ??= new FragmentManager(Activity, this);
 
@@ -334,6 +335,7 @@ namespace Android.Support.V4.App
         {
             fragment.Activity = _activity;
             fragment.Manager = this;
+            fragment.IsRemoving = false;
             _added.Add(fragment);
             fragment.MoveTo(HostState, Container(fragment));
         }
@@ -341,6 +343,7 @@ namespace Android.Support.V4.App
         void RemoveFragment(Fragment fragment, bool destroy)
         {
             _added.Remove(fragment);
+            fragment.IsRemoving = true;
             fragment.MoveTo(destroy ? Fragment.Initializing : Fragment.Created, null);
         }
 

@@ -72,10 +72,15 @@ namespace MvvmCross.Droid.Support.V7.AppCompat
             outState.Put(MvxViewExtensions.ViewModelState, ViewModel);
         }
 
+        /// <summary>
+        /// A finishing activity ends its view model; one made again from its state keeps it.
+        /// </summary>
         protected override void OnDestroy()
         {
             BindingContext?.ClearAllBindings();
             base.OnDestroy();
+            if (IsFinishing)
+                ViewModel?.ViewDestroy();
         }
 
         public override void SetContentView(int layoutResId) =>
@@ -245,6 +250,16 @@ namespace MvvmCross.Droid.Support.V4
         {
             BindingContext.ClearAllBindings();
             base.OnDestroyView();
+        }
+
+        /// <summary>
+        /// A fragment that is removed, or whose activity finishes, ends its view model.
+        /// </summary>
+        public override void OnDestroy()
+        {
+            base.OnDestroy();
+            if (IsRemoving || Activity.IsFinishing)
+                ViewModel?.ViewDestroy();
         }
     }
 }

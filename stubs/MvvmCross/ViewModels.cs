@@ -48,6 +48,7 @@ namespace MvvmCross.Core.ViewModels
     {
         void Prepare();
         Task Initialize();
+        void ViewDestroy();
     }
 
     public interface IMvxViewModel<TParameter> : IMvxViewModel
@@ -64,6 +65,13 @@ namespace MvvmCross.Core.ViewModels
         }
 
         public virtual Task Initialize() => Task.CompletedTask;
+
+        /// <summary>
+        /// Its view is gone for good: what the view model follows can be let go.
+        /// </summary>
+        public virtual void ViewDestroy()
+        {
+        }
 
         protected virtual void SaveStateToBundle(IMvxBundle bundle)
         {

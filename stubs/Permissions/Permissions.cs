@@ -1,5 +1,6 @@
 // Plain stand-in for Plugin.Permissions, a device API that is not rebuilt here. The device grants
-// every request, unless a run has set a permission to be denied.
+// every request, unless a run has set a permission to be denied or the platform's calls to fail.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -46,8 +47,15 @@ namespace Plugin.Permissions
         /// </summary>
         public HashSet<Permission> DeniedByUser { get; } = new HashSet<Permission>();
 
+        /// <summary>
+        /// While a run has set it, the platform's permission calls fail with it.
+        /// </summary>
+        public Exception Failure { get; set; }
+
         public Task<PermissionStatus> CheckPermissionStatusAsync(Permission permission)
         {
+            if (Failure != null)
+                return Task.FromException<PermissionStatus>(Failure);
             lock (_statuses)
                 return Task.FromResult(_statuses.TryGetValue(permission, out var status) ? status : PermissionStatus.Unknown);
         }

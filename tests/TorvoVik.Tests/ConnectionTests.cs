@@ -20,6 +20,8 @@ namespace TorvoVik.Tests
             var list = Find<MvxRecyclerView>(MapPage().View, Resource.Id.visibleItemsList);
             Until(() => list.ChildCount == 2, "the server's sensors");
 
+            // An update that does not read as a sensor is dropped, and the ones after it still arrive.
+            Post("/api/sensors", "{\"sensorId\":\"2000\",\"latitude\":null,\"longitude\":10.7}");
             Post("/api/sensors", "{\"sensorId\":\"2001\",\"latitude\":59.9,\"longitude\":10.7}");
             Field("/field/status", "{\"id\":\"1001\",\"status\":\"offline\"}");
             Delete("/api/sensors/1002");

@@ -1,5 +1,9 @@
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reactive.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using Akavache;
 using MvvmCross.Platform;
@@ -7,6 +11,7 @@ using TorvoVik.Core;
 using TorvoVik.Core.Helpers;
 using TorvoVik.Core.Interfaces;
 using TorvoVik.Core.Models;
+using TorvoVik.Core.Server;
 using TorvoVik.Core.Services;
 using TorvoVik.Core.ViewModels;
 using Xunit;
@@ -89,6 +94,72 @@ namespace TorvoVik.Tests
             Restart();
             var reloaded = new PendingSensorChangesToRemoteHelper(BlobCache.LocalMachine, new UserSettingsService());
             Assert.DoesNotContain(reloaded.PendingUpdates.Items, u => u.SensorId == "S2");
+        }
+
+        [Fact]
+        public async Task QueueSendsTheLatestChangeAndKeepsWhatComesWhileASendIsOut()
+        {
+            var queue = new PendingSensorChangesToRemoteHelper(BlobCache.LocalMachine, new UserSettingsService());
+            await queue.EnqueueSensor(new Sensor("S1", 1, 2));
+            await queue.EnqueueSensor(new Sensor("S1", 5, 6));
+            await queue.DeleteSensor(new Sensor("D1", 0, 0));
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var send = queue.SendPendingChanges(Refit.RestService.For<IEllebexServerApi>("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port));
+
+            using (var adds = listener.AcceptTcpClient())
+            {
+                Assert.Contains("\"latitude\":5", Answer(adds, null));
+                await queue.EnqueueSensor(new Sensor("S2", 3, 4));
+                Answer(adds, "{\"status\":\"200\"}");
+            }
+            using (var deletions = listener.AcceptTcpClient())
+            {
+                Answer(deletions, null);
+                await queue.DeleteSensor(new Sensor("D2", 0, 0));
+                Answer(deletions, "{}");
+            }
+            await send;
+            listener.Stop();
+            Assert.Equal(new[] { "D2", "S2" }, queue.PendingUpdates.Items.Select(u => u.SensorId).OrderBy(id => id));
+        }
+
+        /// <summary>
+        /// Without a body, reads the request on the connection and gives back its body; with one,
+        /// answers it with that JSON.
+        /// </summary>
+        static string Answer(TcpClient connection, string json)
+        {
+            var stream = connection.GetStream();
+            if (json != null)
+            {
+                var bytes = Encoding.UTF8.GetBytes(json);
+                stream.Write(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: {bytes.Length}\r\nConnection: close\r\n\r\n"));
+                stream.Write(bytes);
+                return json;
+            }
+            var request = "";
+            var buffer = new byte[8192];
+            while (!request.Contains("\r\n\r\n") || Encoding.UTF8.GetByteCount(request[(request.IndexOf("\r\n\r\n") + 4)..]) < ContentLength(request))
+                request += Encoding.UTF8.GetString(buffer, 0, stream.Read(buffer));
+            return request[(request.IndexOf("\r\n\r\n") + 4)..];
+        }
+
+        static int ContentLength(string headers) =>
+            headers.Split("\r\n").Where(h => h.StartsWith("Content-Length:", System.StringComparison.OrdinalIgnoreCase))
+                .Select(h => int.Parse(h.Split(':')[1])).FirstOrDefault();
+
+        [Fact]
+        public void ServerAddressIsThereAsSoonAsTheConnectionServiceIsMade()
+        {
+            var settings = new UserSettingsService();
+            settings.SetTellaroServerAddress("http://127.0.0.1:9");
+            Mvx.RegisterSingleton<IUserSettingsService>(settings);
+            Mvx.RegisterSingleton<IWebSocketConnectionFactoryService>(new TorvoVik.Droid.Services.WebSocketConnectionFactoryService());
+
+            var service = new ServerConnectionService();
+            Assert.Equal("http://127.0.0.1:9", service.Url);
+            Assert.NotNull(service.TellaroServerApi());
         }
     }
 }

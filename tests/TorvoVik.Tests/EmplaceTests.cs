@@ -80,6 +80,15 @@ namespace TorvoVik.Tests
             Until(() => Status("/api/sensors/1002") == HttpStatusCode.NotFound, "the deletion on the server");
             Until(() => OnMain(() => string.Join(",", SensorList.Children.Select(Title))) == "1001,1003", "the row gone");
 
+            // A closed screen's list no longer follows the sensors; the screen opened again does.
+            var closed = ((EmplaceView)Device.TopActivity).ViewModel.Sensors;
+            Device.Back();
+            Post("/api/sensors", "{\"sensorId\":\"1004\",\"latitude\":1,\"longitude\":2}");
+            Until(() => Mvx.Resolve<ISensorService>().SensorCache.Lookup("1004").HasValue, "the new sensor");
+            OnMain(() => Find<Button>(MapPage().View, Resource.Id.showEmplace).PerformClick());
+            Until(() => OnMain(() => string.Join(",", SensorList.Children.Select(Title))) == "1001,1003,1004", "the new sensor on the screen opened again");
+            Assert.Equal(new[] { "1001", "1003" }, OnMain(() => closed.Select(s => s.Id)));
+
             // In the server's place, a port that takes the request and never answers, until it closes.
             var port = new System.Uri(ServerUrl).Port;
             StopServer();
@@ -107,9 +116,21 @@ namespace TorvoVik.Tests
             Assert.False(OnMain(() => form.View.FindViewById(Resource.Id.add_sensor_saving).IsShown), "the saving indicator before a save");
             var zone = Find<MvxAppCompatSpinner>(form.View, Resource.Id.entry_utm_zone);
             Assert.Equal(Enumerable.Range(1, 60), OnMain(() => zone.ItemsSource.Cast<int>().ToList()));
+            // The platform's permission call fails once; the user turns fill from GPS off and on again.
+            Plugin.Permissions.PermissionsImplementation.Current.Failure = new System.InvalidOperationException("no permission service");
+            try
+            {
+                Device.SelectOptionsItem(Resource.Id.menu_manual_edit);
+            }
+            finally
+            {
+                Plugin.Permissions.PermissionsImplementation.Current.Failure = null;
+            }
+            Device.SelectOptionsItem(Resource.Id.menu_manual_edit);
             Device.SelectOptionsItem(Resource.Id.menu_manual_edit);
             Device.FeedLocation(59.92, 10.76, 0);
             Until(() => OnMain(() => zone.SelectedItem) is 32, "the GPS fix's zone");
+            Assert.Empty(Device.Crashes);
 
             Type(form, Resource.Id.add_sensor_id, "3001");
             Type(form, Resource.Id.add_sensor_id, "1001");

@@ -6,6 +6,7 @@ using MvvmCross.Droid.Support.V7.AppCompat.Widget;
 using MvvmCross.Droid.Support.V7.RecyclerView;
 using MvvmCross.Platform;
 using MvvmCross.Platform.UI;
+using Plugin.Permissions;
 using TorvoVik.Core;
 using TorvoVik.Core.Interfaces;
 using TorvoVik.Droid;
@@ -50,6 +51,15 @@ namespace TorvoVik.Tests
             Assert.Equal("1002", Find<TextView>(info.ContentView, Resource.Id.info_id).Text);
             var distance = double.Parse(Find<TextView>(info.ContentView, Resource.Id.info_distance).Text);
             Assert.InRange(distance, 700, 800);
+
+            // The user stands across the UTM zone boundary from sensor 1003, about 27 km east.
+            Device.FeedLocation(60.5, 12.0005, 0);
+            TapRow(List, Resource.Id.sensor_id, "1003");
+            Until(() => Map.Markers.Any(m => m.Title == "1003"), "the marker of 1003");
+            OnMain(() => Map.ClickMarker(Map.Markers.Single(m => m.Title == "1003")));
+            Until(() => Device.Dialogs.Any(d => d.Title == "Sensors" && Find<TextView>(d.ContentView, Resource.Id.info_id).Text == "1003"), "the info dialog of 1003");
+            info = Device.Dialogs.Last(d => d.Title == "Sensors");
+            Assert.InRange(double.Parse(Find<TextView>(info.ContentView, Resource.Id.info_distance).Text), 27000, 28000);
         }
 
         [Fact]
@@ -79,11 +89,22 @@ namespace TorvoVik.Tests
         [Fact]
         public void MapCentreAndZoomComeBackAfterARestart()
         {
-            StartApp();
-            MapPage();
-            Until(() => List.ChildCount == 2, "the sensors");
-            TapRow(List, Resource.Id.sensor_id, "1002");
-            Until(() => Map.CameraPosition.Target.Latitude == 59.9152, "the camera on the sensor");
+            // The platform's permission call fails on this start: the app goes on without the location.
+            PermissionsImplementation.Current.Failure = new InvalidOperationException("no permission service");
+            try
+            {
+                StartApp();
+                MapPage();
+                Until(() => List.ChildCount == 2, "the sensors");
+                TapRow(List, Resource.Id.sensor_id, "1002");
+                Until(() => Map.CameraPosition.Target.Latitude == 59.9152, "the camera on the sensor");
+                Assert.False(Map.MyLocationEnabled);
+                Assert.Empty(Device.Crashes);
+            }
+            finally
+            {
+                PermissionsImplementation.Current.Failure = null;
+            }
 
             RestartApp();
             MapPage();

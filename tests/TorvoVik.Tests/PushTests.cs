@@ -67,8 +67,10 @@ namespace TorvoVik.Tests
             Until(() => list.ChildCount == 2, "the sensors");
             TapRow(list, Resource.Id.sensor_id, "1001");
             Until(() => Map.CameraPosition.Target.Latitude == 59.9139, "the map on 1001");
+            Field("/field/alert", "{\"id\":\"1001\",\"status\":\"Vehicle\"}");
+            Until(() => Device.Notifications.TryGetValue(0, out var n) && n.Title == "Sensor 1001 detected 'Vehicle'.", "the first detection");
             Field("/field/alert", "{\"id\":\"1002\",\"status\":\"Footsteps\"}");
-            Until(() => Device.Notifications.ContainsKey(0), "the detection notification");
+            Until(() => Device.Notifications.TryGetValue(0, out var n) && n.Title == "Sensor 1002 detected 'Footsteps'.", "the detection that replaces it");
             Navigate(Resource.Id.nav_settings);
             Until(() => Main.SupportFragmentManager.FindFragmentById(Resource.Id.content_frame) is TorvoVik.Droid.Views.SettingsViewFragment, "the settings page");
 

@@ -116,9 +116,8 @@ namespace TorvoVik.Core.Helpers {
 
             // Add or update our in-memory representation
             var container = new PendingSensorContainer(sensor);
-            // When the id is already present, the delegate keeps the container that is already in
-            // memory.
-            _pendingSensorUpdates.AddOrUpdate(sensor.Id, container, (id, s) => s);
+            // When the id is already present, the newer container replaces it, as it does on disk.
+            _pendingSensorUpdates.AddOrUpdate(sensor.Id, container, (id, s) => container);
 
             // If this sensor is on our list for deletion, remove it
             if (_pendingSensorDeletions.TryRemove(sensor.Id, out _)) {
@@ -148,6 +147,10 @@ namespace TorvoVik.Core.Helpers {
 
             var pendingDeletion = new PendingSensorDeletion(sensor.Id);
             _pendingSensorDeletions.AddOrUpdate(sensor.Id, pendingDeletion, (id, s) => s);
+            // A deletion cancels a pending add or change, both in memory and on disk.
+            if (_pendingSensorUpdates.TryRemove(sensor.Id, out _)) {
+                await _backingStore.Invalidate($"{PendingSensorAddBlobPrefix}_{sensor.Id}");
+            }
             await _backingStore.InsertObject($"{PendingSensorDeletionBlobPrefix}_{sensor.Id}", pendingDeletion);
 
             // Add this change to our list of pending updates
@@ -193,10 +196,10 @@ namespace TorvoVik.Core.Helpers {
                             var sensorIds = sensorDescriptors.Select(descriptor => descriptor.SensorId);
                             var keysToInvalidate = sensorIds.Select(sensorId => $"{PendingSensorAddBlobPrefix}_{sensorId}").ToList();
                             await _backingStore.Invalidate(keysToInvalidate);
-                            // These are the keys at this point, after the server call has
-                            // returned.
-                            var addedIds = _pendingSensorUpdates.Keys;
-                            _pendingSensorUpdates.Clear();
+                            // Only the containers that were sent leave memory: a sensor enqueued
+                            // or changed again while the call was out waits for the next send.
+                            var addedIds = pendingUpdates.Where(sent => _pendingSensorUpdates.TryRemove(new KeyValuePair<string, PendingSensorContainer>(sent.Sensor.Id, sent)))
+                                                         .Select(sent => sent.Sensor.Id).ToList();
 
                             _pendingUpdates.Edit(inner => {
                                 // Remove all operations that we've communicated to the server
@@ -222,8 +225,10 @@ namespace TorvoVik.Core.Helpers {
                         await myServer.DeleteSensors(token, deletionIds.ToArray()).ConfigureAwait(false);
                         var keysToInvalidate = deletionIds.Select(sensorId => $"{PendingSensorDeletionBlobPrefix}_{sensorId}").ToList();
                         await _backingStore.Invalidate(keysToInvalidate);
-                        var deletedIds = _pendingSensorDeletions.Keys;
-                        _pendingSensorDeletions.Clear();
+                        // Only the deletions that were sent leave memory, not one queued while
+                        // the call was out.
+                        var deletedIds = deletions.Where(sent => _pendingSensorDeletions.TryRemove(new KeyValuePair<string, PendingSensorDeletion>(sent.Id, sent)))
+                                                  .Select(sent => sent.Id).ToList();
 
                         _pendingUpdates.Edit(inner => {
                             // Remove all operations that we've communicated to the server

@@ -111,8 +111,8 @@ namespace TorvoVik.Core.Server
         }
 
         /// <summary>
-        /// Each "sensor_list" event gives a full replacement list; null payloads are skipped and a
-        /// malformed one ends the stream with an error.
+        /// Each "sensor_list" event gives a full replacement list; null payloads are skipped, and so
+        /// is a malformed one: Retry subscribes again to the current socket's events.
         /// </summary>
         public IObservable<IList<Sensor>> AllSensors() => 
             _activeConnectionStream.Select(c => c.GetEvent("sensor_list"))
@@ -124,12 +124,13 @@ namespace TorvoVik.Core.Server
                     _log.Info("AllSensors");
                     return list.Select(sensorData => sensorData.ToSensor()).ToList();
                 })
+                .Retry()
                 .Publish()
                 .RefCount();
 
         /// <summary>
-        /// Null payloads are skipped. Errors are not forwarded to the observer, so a bad payload
-        /// ends the inner subscription without telling subscribers.
+        /// Null payloads are skipped. Errors are not forwarded to the observer: a bad payload is
+        /// dropped and Retry subscribes again, so later updates still arrive.
         /// </summary>
         public IObservable<SensorData> SensorUpdates() => 
             Observable.Create<SensorData>(o =>
@@ -139,6 +140,7 @@ namespace TorvoVik.Core.Server
                         .Switch()
                         .Where(data => data != null)
                         .Select(data => JsonConvert.DeserializeObject<SensorData>(data.ToString()))
+                        .Retry()
                         .Subscribe(o.OnNext);
                     return new CompositeDisposable(disp);
                 })
@@ -146,8 +148,7 @@ namespace TorvoVik.Core.Server
                 .RefCount();
 
         /// <summary>
-        /// Unlike SensorUpdates there is no null filter, so a null payload throws while being
-        /// handled.
+        /// Like SensorUpdates, null payloads are skipped and a bad payload is dropped.
         /// </summary>
         public IObservable<SensorAlert> AlertStream() =>
             Observable.Create<SensorAlert>(o =>
@@ -155,7 +156,9 @@ namespace TorvoVik.Core.Server
                     var disp = _activeConnectionStream
                         .Select(c => c.GetEvent("sensor_alert"))
                         .Switch()
+                        .Where(data => data != null)
                         .Select(data => JsonConvert.DeserializeObject<SensorAlertData>(data.ToString()))
+                        .Retry()
                         .Subscribe(data =>
                             {
                                 o.OnNext(new SensorAlert(data.Id, data.Status, data.Persistent, FromUnixTimeMilliseconds(data.TimeStamp)));
@@ -185,7 +188,8 @@ namespace TorvoVik.Core.Server
         }
                 
         /// <summary>
-        /// Emits the "id" field of each deletion payload as a string.
+        /// Emits the "id" field of each deletion payload as a string; a payload without one is
+        /// dropped.
         /// </summary>
         public IObservable<string> SensorDeletions() =>
             Observable.Create<string>(o =>
@@ -195,6 +199,7 @@ namespace TorvoVik.Core.Server
                         .Switch()
                         .Select(data => JToken.Parse(data.ToString()))
                         .Select(token => token["id"].ToString())
+                        .Retry()
                         .Subscribe(o.OnNext);
                     return new CompositeDisposable(disp);
                 })
@@ -203,8 +208,8 @@ namespace TorvoVik.Core.Server
 
         /// <summary>
         /// Each field that is missing or will not convert falls back to 0 or false on its own, so a
-        /// partly filled configuration still comes through. This stream is not shared, so each
-        /// subscriber has its own subscription.
+        /// partly filled configuration still comes through, and an unreadable one is dropped. This
+        /// stream is not shared, so each subscriber has its own subscription.
         /// </summary>
         public IObservable<ServerConfiguration> Configuration() =>
             Observable.Create<ServerConfiguration>(o =>
@@ -213,6 +218,7 @@ namespace TorvoVik.Core.Server
                         .Select(c => c.GetEvent("configuration"))
                         .Switch()
                         .Select(data => JToken.Parse(data.ToString()))
+                        .Retry()
                         .Subscribe(tokens =>
                             {
                                 _log.Info("Configuration");

@@ -51,7 +51,10 @@ namespace TorvoVik.Core.Services
 
         private readonly SemaphoreSlim _sensorSaveLock = new SemaphoreSlim(1);
         
-        public IObservableCache<Sensor, string> SensorCache => _sensorCache.AsObservableCache();
+        /// <summary>
+        /// One read-only view of the cache, made once, so a read does not subscribe another copy.
+        /// </summary>
+        public IObservableCache<Sensor, string> SensorCache { get; }
 
         public IObservableList<PendingSensorUpdate> PendingSensorUpdates => _sensorRemoteHelper.PendingUpdates;
 
@@ -72,6 +75,7 @@ namespace TorvoVik.Core.Services
             IUserNotificationService notificationService
         ) {
             _log = logProvider.GetLogFor<SensorService> ();
+            SensorCache = _sensorCache.AsObservableCache();
             _alertService = alertService;
             _userSettingsService = settingsService;
             _userNotificationService = notificationService;
@@ -238,7 +242,7 @@ namespace TorvoVik.Core.Services
             Analytics.TrackEvent("EmplaceSensor");
             try
             {
-                var client = new HttpClient
+                using var client = new HttpClient
                 {
                     Timeout = TimeSpan.FromSeconds(5),
                     BaseAddress = new Uri(Mvx.Resolve<IServerConnectionService>().Url)
@@ -314,8 +318,9 @@ namespace TorvoVik.Core.Services
         void Remove(Sensor sensor) => _sensorCache.Remove(sensor);
 
         /// <summary>
-        /// Writes one sensor under the save lock. A storage error is reported and then rethrown,
-        /// and the lock is released either way.
+        /// Writes one sensor under the save lock. A storage error is reported and logged, not
+        /// rethrown, since the update and alert handlers and the reset command that call this have
+        /// no one to catch it; the lock is released either way.
         /// </summary>
         async Task SaveSensorToStore(Sensor sensor)
         {
@@ -333,7 +338,7 @@ namespace TorvoVik.Core.Services
                     ["Longitude"] = sensor.Longitude.ToString()
                 };
                 Crashes.TrackError(e, dings);
-                throw;
+                _log.ErrorException($"Could not store sensor {sensor.Id} : {e.Message}", e);
             }
             finally
             {

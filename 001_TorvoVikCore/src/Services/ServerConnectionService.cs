@@ -25,14 +25,14 @@ namespace TorvoVik.Core.Services
             _userSettings = Mvx.Resolve<IUserSettingsService>();
 
             // DistinctUntilChanged stops an unchanged address from tearing down and reopening the
-            // socket; the BehaviorSubject replays the stored address, so the first connection is
-            // made during construction.
+            // socket; the BehaviorSubject replays the stored address, so Url is set during
+            // construction and the first connection follows on the task pool.
             _userSettings.TellaroServerAddress
                 .DistinctUntilChanged()
+                .Do(url => Url = url)
                 .ObserveOn(RxApp.TaskpoolScheduler)
                 .Subscribe(url =>
                     {
-                        Url = url;
                         ((PersistentServerConnection)Connection).ChangeConnectionParameters(url);
                     });
         }

@@ -94,8 +94,8 @@ namespace TorvoVik.Core.ViewModels
             _hasLocationPermission = RequestLocationPermission.ToProperty(this, vm => vm.HasLocationPermission);
             // Without a subscriber, an exception from the permission request would be rethrown by
             // ReactiveUI.
-            _hasLocationPermission.ThrownExceptions.Subscribe(ex => {
-                _log.ErrorException("Location Permission Error ${ex.Message}", ex);
+            RequestLocationPermission.ThrownExceptions.Subscribe(ex => {
+                _log.ErrorException($"Location Permission Error {ex.Message}", ex);
             });
             // Skip(1) keeps the blank identifier shown on open from being flagged before the user
             // has typed anything.

@@ -46,8 +46,8 @@ namespace TorvoVik.Core.ViewModels
 
             var stopwatch = Stopwatch.StartNew();
             ReadOnlyObservableCollection<DeletableSensorViewModel> sensors;
-            // The subscription is kept in _disp; disposing it stops the bound collection from
-            // following the cache.
+            // The subscription is kept in _disp; disposing it when the view is destroyed stops the
+            // bound collection from following the cache.
             _disp = _sensorService.SensorCache.Connect()
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Transform(s => new DeletableSensorViewModel(s))
@@ -61,6 +61,12 @@ namespace TorvoVik.Core.ViewModels
             // The timing covers only wiring the pipeline, since items arrive later on the main
             // scheduler.
             _log.Trace($"Sensor Load from Cache took: {stopwatch.ElapsedMilliseconds} ms");
+        }
+
+        public override void ViewDestroy()
+        {
+            base.ViewDestroy();
+            _disp?.Dispose();
         }
 
         public ReadOnlyObservableCollection<DeletableSensorViewModel> Sensors

@@ -127,7 +127,7 @@ namespace TorvoVik.Core.ViewModels
 
             // Errors from the permission request are logged here rather than surfacing through the
             // property.
-            _hasLocationPermission.ThrownExceptions.Subscribe(ex =>
+            RequestLocationPermission.ThrownExceptions.Subscribe(ex =>
             {
                 _log.ErrorException("Location Permission Error", ex);
             });

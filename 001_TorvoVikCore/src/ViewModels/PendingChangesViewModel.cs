@@ -14,12 +14,14 @@ namespace TorvoVik.Core.ViewModels
 {
   public class PendingChangesViewModel : MvxViewModel
   {
+    private readonly IDisposable _disp;
+
     public PendingChangesViewModel(ISensorService sensorService)
     {
       ReadOnlyObservableCollection<PendingChangeViewModel> pendingChanges;
       // Marshals to the UI thread before Bind because views read the bound collection. Rows wrap
-      // each update and are sorted by sensor Id.
-      sensorService.PendingSensorUpdates
+      // each update and are sorted by sensor Id. The subscription ends with the view.
+      _disp = sensorService.PendingSensorUpdates
         .Connect()
         .ObserveOn(RxApp.MainThreadScheduler)
         .Transform(update => new PendingChangeViewModel(update))
@@ -27,6 +29,12 @@ namespace TorvoVik.Core.ViewModels
         .Bind(out pendingChanges)
         .Subscribe();
       PendingChanges = pendingChanges;
+    }
+
+    public override void ViewDestroy()
+    {
+      base.ViewDestroy();
+      _disp.Dispose();
     }
 
     public ReadOnlyObservableCollection<PendingChangeViewModel> PendingChanges { get; }

@@ -78,7 +78,7 @@ namespace TorvoVik.Droid.AndroidService
         msgr.Publish(new SensorUpdateMessage(this, status));
       }
 
-      _log.Info("DONE with message : {count}");
+      _log.Info(string.Format("DONE with message : {0}", messageId));
     }
 
     public override void OnMessageSent(string msgId)

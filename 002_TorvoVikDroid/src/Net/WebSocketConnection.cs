@@ -11,7 +11,7 @@ namespace TorvoVik.Droid.Net
 {
     /// <summary>
     /// A Socket.IO connection to the sensor server that reconnects by itself. Each event's payload
-    /// comes out as a JsonElement, whose ToString() is its JSON.
+    /// comes out as a JsonElement, whose ToString() is its JSON, and a null payload as null.
     /// </summary>
     public sealed class WebSocketConnection : IWebSocketConnection
     {
@@ -47,7 +47,8 @@ namespace TorvoVik.Droid.Net
             _events.GetOrAdd(name, eventName =>
             {
                 var subject = new Subject<object>();
-                _socket.On(eventName, response => subject.OnNext(response.GetValue(0)));
+                _socket.On(eventName, response =>
+                    subject.OnNext(response.GetValue(0) is { ValueKind: not JsonValueKind.Null } payload ? (object)payload : null));
                 return subject;
             }).AsObservable();
 

@@ -87,9 +87,9 @@ namespace TorvoVik.Droid.Services
             // ClearTop with SingleTop reuses an open main screen, so repeated taps don't pile up
             // copies of it.
             intent.AddFlags(ActivityFlags.ClearTop | ActivityFlags.SingleTop);
-            // Request code 0 and OneShot mean a newer notification's intent replaces the older
-            // one, and each can fire only once.
-            var pendingIntent = PendingIntent.GetActivity(context, 0, intent, PendingIntentFlags.OneShot);
+            // Request code 0 and UpdateCurrent mean a newer notification's intent replaces the
+            // older one's extras, and with OneShot each can fire only once.
+            var pendingIntent = PendingIntent.GetActivity(context, 0, intent, PendingIntentFlags.OneShot | PendingIntentFlags.UpdateCurrent);
 
             var soundUri = RingtoneManager.GetDefaultUri(RingtoneType.Notification);
             var builder = new NotificationCompat.Builder(context, ChannelAlertId)
@@ -119,7 +119,7 @@ namespace TorvoVik.Droid.Services
             var viewModelRequestTranslator = Mvx.Resolve<IMvxAndroidViewModelRequestTranslator>();
             var intent = viewModelRequestTranslator.GetIntentFor(request);
             intent.AddFlags(ActivityFlags.ClearTop | ActivityFlags.SingleTop);
-            var pendingIntent = PendingIntent.GetActivity(context, 0, intent, PendingIntentFlags.OneShot);
+            var pendingIntent = PendingIntent.GetActivity(context, 0, intent, PendingIntentFlags.OneShot | PendingIntentFlags.UpdateCurrent);
 
             var soundUri = RingtoneManager.GetDefaultUri(RingtoneType.Notification);
             var summaryText = string.Format("Sensor {0} : Turned {1}", sensorId, isOnline ? "on" : "off");

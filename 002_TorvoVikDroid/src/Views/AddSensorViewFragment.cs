@@ -122,7 +122,7 @@ namespace TorvoVik.Droid.Views
                                     _locationRequested = false;
                                     StopLocationUpdates();
                                 }
-                            });
+                            }, ex => { /* a failed request is logged by the view model */ });
                     }
                     
                 }

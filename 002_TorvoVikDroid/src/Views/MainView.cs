@@ -75,9 +75,9 @@ namespace TorvoVik.Droid.Views
                     return;
                 }
 
-                // About is never left checked, so it can be opened again and the highlight stays
-                // on the real content page.
-                if (args.MenuItem.ItemId != Resource.Id.nav_about) // don't check this item
+                // About and the status-only offline item are never left checked, so About can be
+                // opened again and the highlight stays on the real content page.
+                if (args.MenuItem.ItemId != Resource.Id.nav_about && args.MenuItem.ItemId != Resource.Id.nav_device_offline) // don't check these items
                 {
                     args.MenuItem.SetChecked(true);
                 }

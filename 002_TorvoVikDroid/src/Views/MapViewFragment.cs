@@ -514,7 +514,7 @@ namespace TorvoVik.Droid.Views
                             _mapLocationEnable.OnNext(false);
                             StopLocationUpdates();
                         }
-                    });
+                    }, ex => { /* a failed request is logged by the view model */ });
             }
         }
 
