@@ -140,14 +140,30 @@ namespace TorvoVik.Tests
             }
             var request = "";
             var buffer = new byte[8192];
-            while (!request.Contains("\r\n\r\n") || Encoding.UTF8.GetByteCount(request[(request.IndexOf("\r\n\r\n") + 4)..]) < ContentLength(request))
-                request += Encoding.UTF8.GetString(buffer, 0, stream.Read(buffer));
+            while (!Whole(request))
+            {
+                var read = stream.Read(buffer);
+                Assert.NotEqual(0, read);
+                request += Encoding.UTF8.GetString(buffer, 0, read);
+            }
             return request[(request.IndexOf("\r\n\r\n") + 4)..];
         }
 
-        static int ContentLength(string headers) =>
-            headers.Split("\r\n").Where(h => h.StartsWith("Content-Length:", System.StringComparison.OrdinalIgnoreCase))
-                .Select(h => int.Parse(h.Split(':')[1])).FirstOrDefault();
+        /// <summary>
+        /// Whether the request has come whole: its headers, then its body to the length they give
+        /// or to the last chunk.
+        /// </summary>
+        static bool Whole(string request)
+        {
+            var end = request.IndexOf("\r\n\r\n");
+            if (end < 0)
+                return false;
+            var headers = request[..end].Split("\r\n");
+            var length = headers.Where(h => h.StartsWith("Content-Length:", System.StringComparison.OrdinalIgnoreCase)).Select(h => int.Parse(h.Split(':')[1])).FirstOrDefault();
+            return headers.Any(h => h.Equals("Transfer-Encoding: chunked", System.StringComparison.OrdinalIgnoreCase))
+                ? request.EndsWith("\r\n0\r\n\r\n")
+                : Encoding.UTF8.GetByteCount(request[(end + 4)..]) >= length;
+        }
 
         [Fact]
         public void ServerAddressIsThereAsSoonAsTheConnectionServiceIsMade()
