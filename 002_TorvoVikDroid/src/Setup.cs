@@ -135,17 +135,17 @@ namespace TorvoVik.Droid
                 {
                     switch (mode)
                     {
-                        case DayNightMode.Off:
+                        case DayNightMode.Light:
                             AppCompatDelegate.DefaultNightMode = AppCompatDelegate.ModeNightNo;
                             break;
-                        case DayNightMode.On:
+                        case DayNightMode.Dark:
                             AppCompatDelegate.DefaultNightMode = AppCompatDelegate.ModeNightYes;
                             break;
-                        case DayNightMode.Auto:
+                        case DayNightMode.BatterySaver:
                             AppCompatDelegate.DefaultNightMode = AppCompatDelegate.ModeNightAuto;
                             break;
-                        case DayNightMode.Default:
-                        // Default and any unknown value both follow the system setting.
+                        case DayNightMode.SystemDefault:
+                        // The system default and any unknown value both follow the system setting.
                         default:
                             AppCompatDelegate.DefaultNightMode = AppCompatDelegate.ModeNightFollowSystem;
                             break;

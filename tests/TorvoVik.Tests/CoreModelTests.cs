@@ -66,7 +66,7 @@ namespace TorvoVik.Tests
         {
             new UserSettingsService().SetTellaroServerAddress("http://127.0.0.1:1");
             var settings = new UserSettingsService();
-            settings.SetCoordinateSystem(CoordinateSystem.Utm);
+            settings.SetCoordinateSystem(CoordinateSystem.Wgs84Utm);
 
             Assert.Equal(CoordinateSystem.Wgs84Utm, await settings.CoordinateSystem.FirstAsync());
             Restart();

@@ -110,7 +110,7 @@ namespace TorvoVik.Tests
             var emplace = OpenEmplace();
             Until(() => SensorList.ChildCount == 2, "the sensors");
             var settings = Mvx.Resolve<IUserSettingsService>();
-            settings.SetCoordinateSystem(CoordinateSystem.Utm);
+            settings.SetCoordinateSystem(CoordinateSystem.Wgs84Utm);
             var form = OpenAddForm(emplace);
             Until(() => ShownSections(form.View.FindViewById) == "utm", "only the UTM section");
             Assert.False(OnMain(() => form.View.FindViewById(Resource.Id.add_sensor_saving).IsShown), "the saving indicator before a save");
@@ -146,7 +146,7 @@ namespace TorvoVik.Tests
             Until(() => emplace.SupportFragmentManager.FindFragmentById(Resource.Id.add_sensor_frag) == null, "the form closed");
 
             settings.SetAuthorizationToken("wrong");
-            settings.SetCoordinateSystem(CoordinateSystem.LatLon);
+            settings.SetCoordinateSystem(CoordinateSystem.Wgs84);
             form = OpenAddForm(emplace);
             Until(() => ShownSections(form.View.FindViewById) == "latlon", "only the lat/lon section");
             Fill(form, "3002");

@@ -52,7 +52,7 @@ namespace TorvoVik.Tests
             FlyAndExpect(dialog, 59.95, 10.7);
 
             var settings = Mvx.Resolve<IUserSettingsService>();
-            settings.SetCoordinateSystem(CoordinateSystem.Utm);
+            settings.SetCoordinateSystem(CoordinateSystem.Wgs84Utm);
             var utm = GeoConversions.LatLonToUtm(60.1, 10.9);
             dialog = OpenFlyTo();
             Until(() => ShownSections(dialog.FindViewById) == "utm", "only the UTM section");

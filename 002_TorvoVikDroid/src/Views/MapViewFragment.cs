@@ -469,16 +469,16 @@ namespace TorvoVik.Droid.Views
 
             string locationString;
 
-            // LatLon is both the explicit choice and the fallback for any other value.
+            // Wgs84 is both the explicit choice and the fallback for any other value.
             switch (ViewModel.CoordinateSystem)
             {
-                case CoordinateSystem.Utm:
+                case CoordinateSystem.Wgs84Utm:
                     locationString = GeoConversions.LatLonToUtm(location.Latitude, location.Longitude).ToString();
                     break;
                 case CoordinateSystem.Mgrs:
                     locationString = GeoConversions.LatLonToMgrs(location.Latitude, location.Longitude).ToString();
                     break;
-                case CoordinateSystem.LatLon:
+                case CoordinateSystem.Wgs84:
                 default:
                     locationString = $"{location.Latitude}, {location.Longitude}";
                     break;
