@@ -95,7 +95,7 @@ namespace TorvoVik.Core.Helpers {
 
                     var pendingDeletions = await _backingStore.GetAllObjects<PendingSensorDeletion>();
                     foreach (var d in pendingDeletions) {
-                        _pendingSensorDeletions.AddOrUpdate(d.Id, d, (id, d1) => d1);
+                        _pendingSensorDeletions.AddOrUpdate(d.Id, d, (id, deletion) => deletion);
                     }
 
                     _pendingUpdates.Edit(inner => {

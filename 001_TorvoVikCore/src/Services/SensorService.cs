@@ -258,13 +258,13 @@ namespace TorvoVik.Core.Services
             }
             catch (Exception e)
             {
-                var dings = new Dictionary<string, string>()
+                var properties = new Dictionary<string, string>()
                 {
                     ["Id"] = sensor.Id,
                     ["Latitude"] = sensor.Latitude.ToString(),
                     ["Longitude"] = sensor.Longitude.ToString()
                 };
-                Crashes.TrackError(e, dings);
+                Crashes.TrackError(e, properties);
                 _log.ErrorException ($"Cound not emplace sensor {sensor?.Id} : EmplaceAsync : {e.Message}", e);
                 // A failed creation is queued for retry on the next connection, and the original
                 // exception is then rethrown with its stack trace so the caller still sees the
@@ -295,13 +295,13 @@ namespace TorvoVik.Core.Services
             }
             catch (Exception e)
             {
-                var dings = new Dictionary<string, string>()
+                var properties = new Dictionary<string, string>()
                 {
                     ["Id"] = sensor.Id,
                     ["Latitude"] = sensor.Latitude.ToString(),
                     ["Longitude"] = sensor.Longitude.ToString()
                 };
-                Crashes.TrackError(e, dings);
+                Crashes.TrackError(e, properties);
                 _log.ErrorException ($"Could not delete sensor {sensor?.Id} : DeleteSensorAsync : {e.Message}", e);
                 // A failed deletion is queued for retry. Unlike EmplaceAsync, the exception is not
                 // rethrown, so callers see the deletion as successful.
@@ -331,13 +331,13 @@ namespace TorvoVik.Core.Services
             }
             catch (Exception e)
             {
-                var dings = new Dictionary<string, string>()
+                var properties = new Dictionary<string, string>()
                 {
                     ["Id"] = sensor.Id,
                     ["Latitude"] = sensor.Latitude.ToString(),
                     ["Longitude"] = sensor.Longitude.ToString()
                 };
-                Crashes.TrackError(e, dings);
+                Crashes.TrackError(e, properties);
                 _log.ErrorException($"Could not store sensor {sensor.Id} : {e.Message}", e);
             }
             finally

@@ -62,17 +62,17 @@ namespace TorvoVik.Core.Services
 
             _blobCache = BlobCache.UserAccount;
 
-            // GetOrCreate2 blocks until the stored value is loaded, or the default is written on
-            // first run, so each subject begins with a real value rather than empty.
-            _tellaroServerAddressSubject = new BehaviorSubject<string>(GetOrCreate2(TellaroServerAddressKey,
+            // GetOrCreateCached blocks until the stored value is loaded, or the default is written
+            // on first run, so each subject begins with a real value rather than empty.
+            _tellaroServerAddressSubject = new BehaviorSubject<string>(GetOrCreateCached(TellaroServerAddressKey,
                                                                                                 TellaroServerAddressDefault));
 
-            _dayNightModeSubject = new BehaviorSubject<DayNightMode>(GetOrCreate2(DayNightModeKey, DayNightModeDefault));
+            _dayNightModeSubject = new BehaviorSubject<DayNightMode>(GetOrCreateCached(DayNightModeKey, DayNightModeDefault));
 
-            _coordinateSystem = new BehaviorSubject<CoordinateSystem>(GetOrCreate2(CoordinateSystemKey,
+            _coordinateSystem = new BehaviorSubject<CoordinateSystem>(GetOrCreateCached(CoordinateSystemKey,
                                                                                                 CoordinateSystemDefault));
 
-            _authorizationTokenSubject = new BehaviorSubject<string>(GetOrCreate2(AuthorizationTokenKey, AuthorizationTokenDefault));
+            _authorizationTokenSubject = new BehaviorSubject<string>(GetOrCreateCached(AuthorizationTokenKey, AuthorizationTokenDefault));
         }
 
         #endregion
@@ -141,7 +141,7 @@ namespace TorvoVik.Core.Services
         /// Checks the in-memory dictionary under a read lock first and only falls back to a
         /// blocking blob-cache read on a miss; the value read is then stored in the dictionary.
         /// </summary>
-        private T GetOrCreate2<T>(string key, T defaultValue)
+        private T GetOrCreateCached<T>(string key, T defaultValue)
         {
             _cacheLock.EnterReadLock();
             try

@@ -220,11 +220,11 @@ namespace TorvoVik.Core.ViewModels
             var errors = new List<string>();
             // && binds tighter than ||. A null or empty name therefore adds both messages, whether
             // or not they are set.
-            var hasPropertyName = string.IsNullOrEmpty(propertyName);
-            if (hasPropertyName || propertyName == nameof(Longitude) && !string.IsNullOrEmpty(LongitudeError))
+            var allProperties = string.IsNullOrEmpty(propertyName);
+            if (allProperties || propertyName == nameof(Longitude) && !string.IsNullOrEmpty(LongitudeError))
                 errors.Add(LongitudeError);
 
-            if (hasPropertyName || propertyName == nameof(Latitude) && !string.IsNullOrEmpty(LatitudeError))
+            if (allProperties || propertyName == nameof(Latitude) && !string.IsNullOrEmpty(LatitudeError))
                 errors.Add(LatitudeError);
 
             return errors;

@@ -59,8 +59,8 @@ namespace TorvoVik.Core.ViewModels
                 {
                     try
                     {
-                        var utm = GeoConversions.LatLonToMgrs(Latitude.GetValueOrDefault(), Longitude.GetValueOrDefault());
-                        Mgrs = utm.ToString();
+                        var mgrs = GeoConversions.LatLonToMgrs(Latitude.GetValueOrDefault(), Longitude.GetValueOrDefault());
+                        Mgrs = mgrs.ToString();
                     }
                     catch { }
                 });

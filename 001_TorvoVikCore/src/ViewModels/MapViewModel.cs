@@ -262,12 +262,12 @@ namespace TorvoVik.Core.ViewModels
             MapCenter = new GeoPosition(lat, lng);
             MapZoomLevel = zoom;
 
-            var msortBy = state.Data[nameof(SensorSortBy)];
+            var sortBy = state.Data[nameof(SensorSortBy)];
             // Only a known option is restored, so an unknown or null value keeps the current
             // order.
-            if (SensorSortByProperties.Contains(msortBy))
+            if (SensorSortByProperties.Contains(sortBy))
             {
-                SensorSortBy = msortBy;
+                SensorSortBy = sortBy;
             }
         }
 

@@ -28,11 +28,11 @@ namespace TorvoVik.Droid.Views
         {
             this.EnsureBindingContextIsSet();
             // Inflated with bindings so the fields bind to FlyToViewModel.
-            var ignored = this.BindingInflate(Resource.Layout.FlyToDialog, null);
+            var view = this.BindingInflate(Resource.Layout.FlyToDialog, null);
             
             var dialog = new AlertDialog.Builder(Context)
                 .SetTitle("Fly To Location")
-                .SetView(ignored)
+                .SetView(view)
                 .SetPositiveButton(global::Android.Resource.String.Ok, (sender, args) =>
                 {
                     ViewModel?.FlyToLatLon();

@@ -123,9 +123,9 @@ namespace TorvoVik.Droid.Views
                 // Wait for attachment, then hook layout once and unhook this handler.
                 void OnHeaderAttachedToWindow(object sender, View.ViewAttachedToWindowEventArgs args)
                 {
-                    var v1 = args.AttachedView;
-                    v1.ViewAttachedToWindow -= OnHeaderAttachedToWindow;
-                    v1.ViewTreeObserver.GlobalLayout += OnHeaderLayout;
+                    var attachedView = args.AttachedView;
+                    attachedView.ViewAttachedToWindow -= OnHeaderAttachedToWindow;
+                    attachedView.ViewTreeObserver.GlobalLayout += OnHeaderLayout;
                 }
 
                 header.ViewAttachedToWindow += OnHeaderAttachedToWindow;
@@ -359,8 +359,8 @@ namespace TorvoVik.Droid.Views
             // MyLocationEnabled follows the permission result, but it can only be set once the map
             // exists. CombineLatest waits for both values.
             mapProvider.MapReadyObservable()
-                .CombineLatest(_mapLocationEnable, (map, b) => (map, b))
-                .Subscribe(tuple => { tuple.Item1.MyLocationEnabled = tuple.Item2; })
+                .CombineLatest(_mapLocationEnable, (map, enabled) => (map, enabled))
+                .Subscribe(tuple => { tuple.map.MyLocationEnabled = tuple.enabled; })
                 .DisposeWith(_mapSubscriptions);
 
             mapProvider.MapReadyObservable().Subscribe(map =>
@@ -441,19 +441,17 @@ namespace TorvoVik.Droid.Views
         }
 
         /// <summary>
-        /// The parameter names do not match what the callers pass. The "east/west latitude"
-        /// arguments are the north-east and south-west latitudes, so they are the north and south
-        /// limits. The "north/south longitude" arguments are the east and west longitudes. Edges
-        /// are inclusive in the normal case.
+        /// The limits are the north-east and south-west corners of the bounds. Edges are inclusive
+        /// in the normal case.
         /// </summary>
-        static bool Contains(double latitude, double longitude, double eastLatitude, double westLatitude, double northLongitude, double southLongitude)
+        static bool Contains(double latitude, double longitude, double northLatitude, double southLatitude, double eastLongitude, double westLongitude)
         {
             //checking whether Longitude is between East-West bounds isn't as simple as it would seem since
             //we have to check if the bounds are on the other side of the world.
-            return (latitude <= eastLatitude && latitude >= westLatitude) &&
-                (northLongitude > southLongitude ?
-                    (longitude <= northLongitude && longitude >= southLongitude) : //'normal' behavior
-                    (longitude < northLongitude || longitude > southLongitude)); //is the map overlapping the other side of the world
+            return (latitude <= northLatitude && latitude >= southLatitude) &&
+                (eastLongitude > westLongitude ?
+                    (longitude <= eastLongitude && longitude >= westLongitude) : //'normal' behavior
+                    (longitude < eastLongitude || longitude > westLongitude)); //is the map overlapping the other side of the world
         }
 
         void DoWhenLocationPermissionsGranted()

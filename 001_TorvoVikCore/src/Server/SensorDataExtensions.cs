@@ -3,7 +3,7 @@ using TorvoVik.Core.Models;
 
 namespace TorvoVik.Core.Server
 {
-    public static class SensorDataExtenstions
+    public static class SensorDataExtensions
     {
         /// <summary>
         /// Builds a new Sensor from server data. Alert state, alert time and the persistence flag
