@@ -183,11 +183,10 @@ namespace TorvoVik.Core.Helpers {
                     try {
                         var pendingUpdates = _pendingSensorUpdates.Values;
                         var sensorDescriptors = pendingUpdates.Select(pendingSensorContainer => new SensorDescriptor(pendingSensorContainer.Sensor)).ToList();
-                        var myServer = server;
                         // Takes the token's current value. If the sequence completes without a
                         // value, the call gets null.
                         var token = await _userSettingsService.AuthorizationToken.FirstOrDefaultAsync();
-                        var resultJson = await myServer.CreateSensors(token, sensorDescriptors.ToArray()).ConfigureAwait(false);
+                        var resultJson = await server.CreateSensors(token, sensorDescriptors.ToArray()).ConfigureAwait(false);
                         var jobject = JObject.Parse(resultJson);
                         // Pending adds are cleared only when the response JSON has status "200".
                         // Any other status leaves everything queued for the next call.
@@ -218,11 +217,10 @@ namespace TorvoVik.Core.Helpers {
                     try {
                         var deletions = _pendingSensorDeletions.Values;
                         var deletionIds = deletions.Select(pending => pending.Id).ToList();
-                        var myServer = server;
                         var token = await _userSettingsService.AuthorizationToken.FirstOrDefaultAsync();
                         // Unlike adds, deletions are cleared whenever this call returns without
                         // throwing. The response is not inspected.
-                        await myServer.DeleteSensors(token, deletionIds.ToArray()).ConfigureAwait(false);
+                        await server.DeleteSensors(token, deletionIds.ToArray()).ConfigureAwait(false);
                         var keysToInvalidate = deletionIds.Select(sensorId => $"{PendingSensorDeletionBlobPrefix}_{sensorId}").ToList();
                         await _backingStore.Invalidate(keysToInvalidate);
                         // Only the deletions that were sent leave memory, not one queued while
@@ -252,9 +250,8 @@ namespace TorvoVik.Core.Helpers {
             _pendingUpdates.Remove(update);
 
             if (update.PendingOperation == PendingSensorUpdate.Operation.AddOrUpdate) {
-                PendingSensorContainer container;
                 try {
-                    _pendingSensorUpdates.TryRemove(update.SensorId, out container);
+                    _pendingSensorUpdates.TryRemove(update.SensorId, out _);
                 } finally {
                     // Runs in finally, so the cached blob is invalidated even if the in-memory
                     // removal throws.
@@ -263,9 +260,8 @@ namespace TorvoVik.Core.Helpers {
                 return;
             }
 
-            PendingSensorDeletion deletion;
             try {
-                _pendingSensorDeletions.TryRemove(update.SensorId, out deletion);
+                _pendingSensorDeletions.TryRemove(update.SensorId, out _);
             } finally {
                 // Same as the add branch: the persisted deletion is always invalidated.
                 await _backingStore.Invalidate($"{PendingSensorDeletionBlobPrefix}_{update.SensorId}");

@@ -119,7 +119,7 @@ namespace TorvoVik.Core.ViewModels
     /// MinValue stands for "never alerted" and is exposed as null.
     /// </summary>
     public DateTimeOffset? LastAlertTime =>
-      Sensor.LastAlertTime == DateTimeOffset.MinValue ? (DateTimeOffset?) null : Sensor.LastAlertTime;
+      Sensor.LastAlertTime == DateTimeOffset.MinValue ? null : Sensor.LastAlertTime;
 
     public bool IsOnline => Sensor.IsOnline;
     public bool IsInPersistence => Sensor.IsInPersistence;

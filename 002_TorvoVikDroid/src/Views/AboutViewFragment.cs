@@ -44,7 +44,7 @@ namespace TorvoVik.Droid.Views
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
-            var view = base.OnCreateView(inflater, container, savedInstanceState);
+            base.OnCreateView(inflater, container, savedInstanceState);
             // The layout is inflated with binding and no parent, and returned in place of the base
             // view, so the dialog hosts this layout.
             var rootView = this.BindingInflate(Resource.Layout.fragment_about, null, false); 

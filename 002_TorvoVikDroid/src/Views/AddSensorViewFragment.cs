@@ -35,7 +35,7 @@ namespace TorvoVik.Droid.Views
     {
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
-            var view = base.OnCreateView(inflater, container, savedInstanceState);
+            base.OnCreateView(inflater, container, savedInstanceState);
             var rootView = this.BindingInflate(Resource.Layout.fragment_addSensor, container, false);
             // Needed so OnCreateOptionsMenu is called and this fragment's menu items appear.
             this.HasOptionsMenu = true;
@@ -167,8 +167,6 @@ namespace TorvoVik.Droid.Views
 
             if (activity != null)
             {
-                var toolbar = activity.FindViewById<Android.Support.V7.Widget.Toolbar>(Resource.Id.toolbar);
-                
                 var toolbarFab = activity.FindViewById<FloatingActionButton>(
                     Resource.Id.btn_toolbar_fab);
 

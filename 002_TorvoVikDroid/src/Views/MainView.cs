@@ -336,7 +336,7 @@ namespace TorvoVik.Droid.Views
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
-            var view = base.OnCreateView(inflater, container, savedInstanceState);
+            base.OnCreateView(inflater, container, savedInstanceState);
             var built = this.BindingInflate(Resource.Layout.annotation_create_panel, container, false);
             built.FindViewById<Android.Widget.Button>(Resource.Id.annotation_create_image_button_launch).Click += (sender, args) =>
             {

@@ -141,8 +141,7 @@ namespace TorvoVik.Droid.Views
                 obs =>
                     MapReadyObservable()
                         .SelectMany(map => Observable
-                            .FromEventPattern(h => map.CameraMove += h, h => map.CameraMove -= h)
-                            .Select(b => b))
+                            .FromEventPattern(h => map.CameraMove += h, h => map.CameraMove -= h))
                         .Subscribe(_ => obs.OnNext(Unit.Default))
             );
 
@@ -167,8 +166,7 @@ namespace TorvoVik.Droid.Views
                 obs =>
                     MapReadyObservable()
                         .SelectMany(map => Observable
-                            .FromEventPattern(h => map.CameraMoveCanceled += h, h => map.CameraMoveCanceled -= h)
-                            .Select(b => b))
+                            .FromEventPattern(h => map.CameraMoveCanceled += h, h => map.CameraMoveCanceled -= h))
                         .Subscribe(args => obs.OnNext(Unit.Default))
             );
 

@@ -91,7 +91,7 @@ namespace TorvoVik.Droid.Views
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
-            var view = base.OnCreateView(inflater, container, savedInstanceState);
+            base.OnCreateView(inflater, container, savedInstanceState);
             var scrollable = this.BindingInflate(Resource.Layout.fragment_map, container, false);
 
             _locationTextView = scrollable.FindViewById<TextView>(Resource.Id.mapLocationText);

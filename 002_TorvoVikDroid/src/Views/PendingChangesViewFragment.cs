@@ -23,7 +23,7 @@ namespace TorvoVik.Droid.Views
         {
             // The base call is kept for the MvvmCross setup it does; its view is discarded in
             // favour of the bound layout below.
-            var ignore = base.OnCreateView(inflater, container, savedInstanceState);
+            base.OnCreateView(inflater, container, savedInstanceState);
 #pragma warning disable CS0618 // Type or member is obsolete
             var view = this.BindingInflate(Resource.Layout.fragment_changes, container, false);
 #pragma warning restore CS0618 // Type or member is obsolete
@@ -73,8 +73,6 @@ namespace TorvoVik.Droid.Views
 
             if (activity != null)
             {
-                var toolbar = activity.FindViewById<Android.Support.V7.Widget.Toolbar>(Resource.Id.toolbar);
-
                 var fab = activity.FindViewById<FloatingActionButton>(Resource.Id.fab_message);
                 if (fab != null)
                 {

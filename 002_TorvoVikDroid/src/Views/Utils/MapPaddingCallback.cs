@@ -27,7 +27,7 @@ namespace TorvoVik.Droid.Views.Utils
         
         public override void OnSlide(View bottomSheet, float slideOffset)
         {
-            var bottomSheetBehavior = BottomSheetBehavior.From(bottomSheet as Java.Lang.Object);
+            var bottomSheetBehavior = BottomSheetBehavior.From(bottomSheet);
             // Padding goes linearly from peek height (offset 0) to full sheet height (offset 1);
             // e.g. height 800, peek 200, offset 0.5 gives 500.
             var newPadding = (int) ((bottomSheet.Height * slideOffset) + (1-slideOffset) * bottomSheetBehavior.PeekHeight);
@@ -39,7 +39,7 @@ namespace TorvoVik.Droid.Views.Utils
         }
         public override void OnStateChanged(View bottomSheet, int state)
         {
-            var bottomSheetBehavior = BottomSheetBehavior.From(bottomSheet as Java.Lang.Object);
+            var bottomSheetBehavior = BottomSheetBehavior.From(bottomSheet);
             switch (state)
             {
                 case BottomSheetBehavior.StateCollapsed:

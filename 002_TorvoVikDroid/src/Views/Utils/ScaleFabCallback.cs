@@ -22,7 +22,6 @@ namespace TorvoVik.Droid.Views.Utils
         
         public override void OnSlide(View bottomSheet, float slideOffset)
         {
-            BottomSheetBehavior bottomSheetBehavior = BottomSheetBehavior.From(bottomSheet as Java.Lang.Object);
             // The button shrinks as the sheet opens: full size at offset 0, invisible at 1. Zero
             // duration makes it follow the finger exactly.
             _fab.Animate()
