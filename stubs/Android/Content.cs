@@ -196,6 +196,7 @@ namespace Android.OS
 
     public enum BuildVersionCodes
     {
+        JellyBeanMr2 = 18,
         M = 23,
         O = 26,
         P = 28,
@@ -257,6 +258,9 @@ namespace Android.Provider
     public static class Settings
     {
         public const string ActionRequestIgnoreBatteryOptimizations = "android.settings.REQUEST_IGNORE_BATTERY_OPTIMIZATIONS";
+        public const string ActionChannelNotificationSettings = "android.settings.CHANNEL_NOTIFICATION_SETTINGS";
+        public const string ExtraAppPackage = "android.provider.extra.APP_PACKAGE";
+        public const string ExtraChannelId = "android.provider.extra.CHANNEL_ID";
     }
 }
 

@@ -273,6 +273,8 @@ namespace Android.Support.V4.App
 
     public class FragmentManager
     {
+        public const int PopBackStackInclusive = 1;
+
         readonly FragmentActivity _activity;
         readonly Fragment _parent;
         readonly List<Fragment> _added = new List<Fragment>();
@@ -373,12 +375,12 @@ namespace Android.Support.V4.App
         }
 
         /// <summary>
-        /// With flags 1 (inclusive), pops every entry from the top down to and including the one
+        /// With PopBackStackInclusive, pops every entry from the top down to and including the one
         /// with this id; entries are numbered from 0.
         /// </summary>
         public bool PopBackStackImmediate(int id, int flags)
         {
-            var keep = flags == 1 ? id : id + 1;
+            var keep = flags == PopBackStackInclusive ? id : id + 1;
             if (_backStack.Count <= keep)
                 return false;
             while (_backStack.Count > keep)
@@ -387,7 +389,7 @@ namespace Android.Support.V4.App
         }
 
         /// <summary>
-        /// With flags 1 (inclusive), pops every entry from the top down to and including the
+        /// With PopBackStackInclusive, pops every entry from the top down to and including the
         /// newest one with this name.
         /// </summary>
         public bool PopBackStackImmediate(string name, int flags)
@@ -395,7 +397,7 @@ namespace Android.Support.V4.App
             var index = _backStack.FindLastIndex(e => e.Name == name);
             if (index < 0)
                 return false;
-            while (_backStack.Count > (flags == 1 ? index : index + 1))
+            while (_backStack.Count > (flags == PopBackStackInclusive ? index : index + 1))
                 Pop();
             return true;
         }
@@ -505,6 +507,7 @@ namespace Android.Support.V4.App
 
     public class NotificationCompat
     {
+        public const int DefaultAll = -1;
         public const int PriorityMax = 2;
         public const int VisibilityPublic = 1;
 

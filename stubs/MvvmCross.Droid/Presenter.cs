@@ -205,7 +205,7 @@ namespace MvvmCross.Droid.Views
                     var fragment = host.SupportFragmentManager.Fragments.LastOrDefault(f => f is IMvxView v && v.DataContext == viewModel);
                     if (fragment is DialogFragment dialog)
                         dialog.Dismiss();
-                    else if (fragment != null && !host.SupportFragmentManager.PopBackStackImmediate(fragment.Tag, 1))
+                    else if (fragment != null && !host.SupportFragmentManager.PopBackStackImmediate(fragment.Tag, FragmentManager.PopBackStackInclusive))
                         host.SupportFragmentManager.BeginTransaction().Remove(fragment).Commit();
                     if (fragment != null)
                         return;

@@ -182,9 +182,7 @@ namespace TorvoVik.Core.Server
                     string.Format("Valid values are between {0} and {1}, inclusive.", -62135596800000L,
                         253402300799999L));
             }
-            // 621355968000000000 is the tick count of the Unix epoch; one millisecond is 10000
-            // ticks.
-            return new DateTimeOffset(milliseconds * 10000L + 621355968000000000L, TimeSpan.Zero);
+            return new DateTimeOffset(milliseconds * TimeSpan.TicksPerMillisecond + DateTimeOffset.UnixEpoch.Ticks, TimeSpan.Zero);
         }
                 
         /// <summary>

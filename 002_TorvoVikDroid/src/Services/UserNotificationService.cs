@@ -96,7 +96,7 @@ namespace TorvoVik.Droid.Services
                 .SetSmallIcon(Resource.Mipmap.ic_notification)
                 .SetContentTitle(string.Format("Sensor {0} detected '{1}'.", sensorId, detection))
                 .SetSubText(string.Format("At {0}", new DateTimeOffsetToLocalStringConverter().Convert(timestamp, typeof(string), null, CultureInfo.CurrentCulture)))
-                .SetDefaults(-1)
+                .SetDefaults(NotificationCompat.DefaultAll)
                 .SetStyle(new NotificationCompat.BigTextStyle()
                     .SetBigContentTitle(string.Format("Sensor {0} detected '{1}'.", sensorId, detection))
                     .SetSummaryText(string.Format("{0}", new DateTimeOffsetToLocalStringConverter().Convert(timestamp, typeof(string), null, CultureInfo.CurrentCulture))))

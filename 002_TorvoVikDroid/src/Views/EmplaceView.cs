@@ -133,7 +133,7 @@ namespace TorvoVik.Droid.Views
             readTagFilter.AddDataAuthority("ext", null);
             // The scheme-specific-part matcher exists only above API 18; on older devices the
             // filter accepts any external-type tag.
-            if ((int)Build.VERSION.SdkInt > 18)
+            if (Build.VERSION.SdkInt > BuildVersionCodes.JellyBeanMr2)
             {
                 readTagFilter.AddDataSchemeSpecificPart("/com.example.tellaro.sensor:id", Pattern.Prefix);
             }
@@ -225,11 +225,11 @@ namespace TorvoVik.Droid.Views
         // path is not observed by a caller.
         protected override async void OnNewIntent(Intent intent)
         {
-            if ("android.nfc.action.NDEF_DISCOVERED".Equals(intent.Action))
+            if (NfcAdapter.ActionNdefDiscovered.Equals(intent.Action))
             {
                 ReadNfcTagFromIntent(intent);
             }
-            else if ("android.nfc.action.TAG_DISCOVERED".Equals(intent.Action))
+            else if (NfcAdapter.ActionTagDiscovered.Equals(intent.Action))
             {
                 await WriteNfcTagAsync(intent);
             }

@@ -183,11 +183,11 @@ namespace TorvoVik.Droid.Views
                             }
                             else
                             {
-                                // PopBackStackImmediate(0, 1) pops every entry down to and
-                                // including the first one (flag 1 is inclusive), so the initial
+                                // PopBackStackImmediate(0, PopBackStackInclusive) pops every
+                                // entry down to and including the first one, so the initial
                                 // page reappears. When that page is the map, only its center is
                                 // moved and no new navigation is made.
-                                if (fragment != null && this.SupportFragmentManager.PopBackStackImmediate(0, 1))
+                                if (fragment != null && this.SupportFragmentManager.PopBackStackImmediate(0, Android.Support.V4.App.FragmentManager.PopBackStackInclusive))
                                 {
                                     findMapFragment = SupportFragmentManager.FindFragmentById(Resource.Id.content_frame) as MapViewFragment;
                                     if (findMapFragment != null)

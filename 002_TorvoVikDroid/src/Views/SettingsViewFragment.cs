@@ -38,7 +38,7 @@ namespace TorvoVik.Droid.Views
 
 			// Notification channels exist only from API 26, so below that their entries are hidden
 			// instead of wired to clicks.
-			if ((int)Build.VERSION.SdkInt < 26)
+			if (Build.VERSION.SdkInt < BuildVersionCodes.O)
 			{
 				alertNotifications.Visible = false;
 				powerNotifications.Visible = false;
@@ -128,10 +128,10 @@ namespace TorvoVik.Droid.Views
 		{
 			// Repeats the API check because the channel settings screen does not exist below API
 			// 26.
-			if ((int)Build.VERSION.SdkInt >= 26)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
 			{
-				var intent = new Android.Content.Intent("android.settings.CHANNEL_NOTIFICATION_SETTINGS");
-				intent.PutExtra("android.provider.extra.APP_PACKAGE", args.Preference.Context.PackageName);
+				var intent = new Android.Content.Intent(Android.Provider.Settings.ActionChannelNotificationSettings);
+				intent.PutExtra(Android.Provider.Settings.ExtraAppPackage, args.Preference.Context.PackageName);
 				// Defaults to the alert channel when the key matches neither case.
 				var channel = UserNotificationService.ChannelAlertId;
 				switch(args.Preference.Key)
@@ -141,7 +141,7 @@ namespace TorvoVik.Droid.Views
 					case "pref_notification_channel_power":
 						channel = UserNotificationService.ChannelPowerId;break;
 				}
-				intent.PutExtra("android.provider.extra.CHANNEL_ID", channel);
+				intent.PutExtra(Android.Provider.Settings.ExtraChannelId, channel);
 
 				args.Preference.Context.StartActivity(intent);
 			}
